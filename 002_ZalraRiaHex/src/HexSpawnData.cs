@@ -37,8 +37,8 @@ namespace ZalraRia.Hex
 
     public static class HexSpawnData
     {
-        public const string OperationId = "meadworks.hex.spawn";
-        public const string AuditCapability = "meadworks.thing.hex_spawn_audit";
+        public const string OperationId = "cyribex.hex.spawn";
+        public const string AuditCapability = "cyribex.thing.hex_spawn_audit";
         public static readonly Version Version = new Version(1, 0);
         /// <summary>
         /// MaxCreatureLevel caps creatures only; item levels are capped by catalog quality in

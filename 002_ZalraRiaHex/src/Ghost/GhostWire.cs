@@ -310,4 +310,129 @@ namespace ZalraRia.Hex.Ghost
             "ghost_refused_capacity", "ghost_refused_vanilla", RevokedKey, SettingKey
         };
     }
+
+    /// Strict wire layouts for ghost requests, answers, sets and acks. Each message has its own
+    /// format byte and an exact length; anything else is a FormatException.
+    public static class GhostWire
+    {
+        private const byte RequestFormat = 1, AnswerFormat = 2, SetFormat = 3, AckFormat = 4;
+
+        /// <summary>
+        /// Off and Confirmed carry no reason; a refusal always names one.
+        /// </summary>
+        private static bool Valid(GhostAnswer answer)
+        {
+            if (!Enum.IsDefined(typeof(GhostState), answer.State) || !Enum.IsDefined(typeof(GhostReason), answer.Reason))
+                return false;
+            return (answer.State == GhostState.Refused) == (answer.Reason != GhostReason.None);
+        }
+
+        private static bool Valid(long revision, GhostKey[] keys)
+        {
+            if (revision < 0 || keys == null || keys.Length > GhostRegistry.MaxPeers) return false;
+            var seen = new HashSet<GhostKey>();
+            foreach (GhostKey key in keys) if (key.IsNone || !seen.Add(key)) return false;
+            return true;
+        }
+
+        private static System.IO.BinaryReader Reader(byte[] bytes, byte format)
+        {
+            if (bytes == null || bytes.Length == 0 || bytes[0] != format)
+                throw new FormatException("Invalid ghost format.");
+            var reader = new System.IO.BinaryReader(new System.IO.MemoryStream(bytes, false));
+            reader.ReadByte();
+            return reader;
+        }
+
+        private static byte[] Write(Action<System.IO.BinaryWriter> body)
+        {
+            using (var stream = new System.IO.MemoryStream())
+            using (var writer = new System.IO.BinaryWriter(stream))
+            {
+                body(writer);
+                writer.Flush();
+                return stream.ToArray();
+            }
+        }
+
+        /// Layout: format 1, verb byte, Int64 user, UInt32 id: 14 bytes.
+        public static byte[] EncodeRequest(GhostVerb verb, GhostKey character)
+        {
+            if (!Enum.IsDefined(typeof(GhostVerb), verb) || character.IsNone)
+                throw new ArgumentException("Invalid ghost request.");
+            return Write(writer =>
+            {
+                writer.Write(RequestFormat); writer.Write((byte)verb);
+                writer.Write(character.User); writer.Write(character.Id);
+            });
+        }
+
+        public static (GhostVerb Verb, GhostKey Character) DecodeRequest(byte[] bytes)
+        {
+            using (var reader = Reader(bytes, RequestFormat))
+            {
+                if (bytes.Length != 14) throw new FormatException("Invalid ghost request length.");
+                var verb = (GhostVerb)reader.ReadByte();
+                var character = new GhostKey(reader.ReadInt64(), reader.ReadUInt32());
+                if (!Enum.IsDefined(typeof(GhostVerb), verb) || character.IsNone)
+                    throw new FormatException("Invalid ghost request.");
+                return (verb, character);
+            }
+        }
+
+        /// Layout: format 2, state byte, reason byte: 3 bytes.
+        public static byte[] EncodeAnswer(GhostAnswer answer)
+        {
+            if (!Valid(answer)) throw new ArgumentException("Invalid ghost answer.");
+            return new[] { AnswerFormat, (byte)answer.State, (byte)answer.Reason };
+        }
+
+        public static GhostAnswer DecodeAnswer(byte[] bytes)
+        {
+            if (bytes == null || bytes.Length != 3 || bytes[0] != AnswerFormat)
+                throw new FormatException("Invalid ghost answer.");
+            var answer = new GhostAnswer((GhostState)bytes[1], (GhostReason)bytes[2]);
+            if (!Valid(answer)) throw new FormatException("Invalid ghost answer.");
+            return answer;
+        }
+
+        /// Layout: format 3, Int64 revision, UInt16 count, then 12 bytes per key (Int64 user,
+        /// UInt32 id): 11 + 12 * count bytes.
+        public static byte[] EncodeSet(long revision, GhostKey[] keys)
+        {
+            if (!Valid(revision, keys)) throw new ArgumentException("Invalid ghost set.");
+            return Write(writer =>
+            {
+                writer.Write(SetFormat); writer.Write(revision); writer.Write((ushort)keys.Length);
+                foreach (GhostKey key in keys) { writer.Write(key.User); writer.Write(key.Id); }
+            });
+        }
+
+        public static GhostSet DecodeSet(byte[] bytes)
+        {
+            using (var reader = Reader(bytes, SetFormat))
+            {
+                if (bytes.Length < 11) throw new FormatException("Invalid ghost set length.");
+                long revision = reader.ReadInt64();
+                int count = reader.ReadUInt16();
+                // The count is bounded before the length check, so no large list is built.
+                if (count > GhostRegistry.MaxPeers || bytes.Length != 11 + count * 12)
+                    throw new FormatException("Invalid ghost set length.");
+                var keys = new GhostKey[count];
+                for (int i = 0; i < count; i++) keys[i] = new GhostKey(reader.ReadInt64(), reader.ReadUInt32());
+                if (!Valid(revision, keys)) throw new FormatException("Invalid ghost set.");
+                return new GhostSet(revision, keys);
+            }
+        }
+
+        /// Layout: format 4 alone. An ack only ever says the set was taken.
+        public static byte[] EncodeAck() { return new[] { AckFormat }; }
+
+        public static bool DecodeAck(byte[] bytes)
+        {
+            if (bytes == null || bytes.Length != 1 || bytes[0] != AckFormat)
+                throw new FormatException("Invalid ghost ack.");
+            return true;
+        }
+    }
 }
