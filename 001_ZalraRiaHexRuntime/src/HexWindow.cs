@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZalraRia.Meadworks.Crucible;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible.UI;
 using ZalraRia.Hex.Runtime.Native;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UI = ZalraRia.Meadworks.Crucible.UI;
+using UI = ZalraRia.Cyribex.Crucible.UI;
 
 namespace ZalraRia.Hex.Runtime;
 
@@ -74,7 +74,7 @@ internal static partial class HexWindow
         /// </summary>
         static bool Prefix(KitWindow __instance, PadButton button)
         {
-            if (__instance != window || window?.IsOpen != true || MeadworksInput.Typing || UI.KitAlmanacDialog.Active != null ||
+            if (__instance != window || window?.IsOpen != true || CyribexInput.Typing || UI.KitAlmanacDialog.Active != null ||
                 list == null || button != PadButton.TriggerRight && button != PadButton.TriggerLeft) return true;
             GameObject current = EventSystem.current?.currentSelectedGameObject;
             if (current == null || !current.transform.IsChildOf(list.Root)) return true;
@@ -86,7 +86,7 @@ internal static partial class HexWindow
             if (index < 0 || next < 0 || next >= keys.Count) return true;
             // Consumed so the same trigger press is not handled a second time once the prefix
             // skips the original.
-            MeadworksInput.PadConsume(button);
+            CyribexInput.PadConsume(button);
             // Catalog rows hold up to four tiles. Moving between them tries to keep the same
             // column instead of jumping to the first tile.
             if (CatalogTab) PreserveCatalogColumn(current, keys[next]);
@@ -114,13 +114,13 @@ internal static partial class HexWindow
                 updates[rect] = () =>
                 {
                     toggle.SetValue(HexSpawnProtection.IsEnabled);
-                    BlockedOption allowed = MeadworksMischief.Query(
-                        "com.meadworks.hex", "SpawnProtection",
-                        MischiefCategory.Information);
+                    BlockedOption allowed = CyribexMischief.Query(
+                        "com.cyribex.hex", "SpawnProtection",
+                        MischiefCategory.World);
                     toggle.SetUsable(Plugin.Settings.Enabled.Value &&
                         Plugin.Settings.DebugTools.Value &&
                         HexMovement.Owned(Player.m_localPlayer) && allowed.Allowed,
-                        allowed.Allowed ? "" : MeadworksBlockedOptions.Reason(
+                        allowed.Allowed ? "" : CyribexBlockedOptions.Reason(
                             allowed.Reason));
                 };
                 cleanup[rect].Add(toggle.Dispose);
@@ -246,7 +246,7 @@ internal static partial class HexWindow
         catalogKind?.SetLabels(Ui("creatures"), Ui("items"));
         catalogEnable?.SetUsable(Plugin.Settings.Enabled.Value &&
             HexMovement.Owned(Player.m_localPlayer) &&
-            MeadworksMischief.Decide("com.meadworks.hex", MischiefCategory.SpawnAndItems)
+            CyribexMischief.Decide("com.cyribex.hex", MischiefCategory.Item)
                 .Allowed);
     }
 
@@ -325,11 +325,11 @@ internal static partial class HexWindow
         updates[rect] = () =>
         {
             foreach (Image badge in locks)
-                badge.gameObject.SetActive(!MeadworksMischief.Decide("com.meadworks.hex", MischiefCategory.SpawnAndItems).Allowed);
+                badge.gameObject.SetActive(!CyribexMischief.Decide("com.cyribex.hex", MischiefCategory.Item).Allowed);
             for (int index = 0; index < buttons.Count; index++)
             {
                 KitControlDecision decision = KitButton.Block(buttons[index],
-                    MeadworksMischief.Query("com.meadworks.hex", "Spawn.Create", MischiefCategory.SpawnAndItems),
+                    CyribexMischief.Query("com.cyribex.hex", "Spawn.Create", MischiefCategory.Item),
                     Plugin.Settings.Enabled.Value && Plugin.Settings.Spawning.Value &&
                     HexMovement.Owned(Player.m_localPlayer));
                 // The tooltip is set to show the literal detail only while the tile can be used.
@@ -447,7 +447,7 @@ internal static partial class HexWindow
     {
         // If any precondition for showing the window is missing, the window is torn down entirely,
         // not just hidden.
-        if (!Plugin.Ready || !Plugin.Active || !MeadworksHeadless.AllowsUi || Player.m_localPlayer == null)
+        if (!Plugin.Ready || !Plugin.Active || !CyribexHeadless.AllowsUi || Player.m_localPlayer == null)
         {
             Shutdown();
             return;
@@ -455,17 +455,17 @@ internal static partial class HexWindow
         // A new local player or a new session invalidates every bound row. After Shutdown, the
         // next menu press builds the window again.
         if (window != null && (actor != Player.m_localPlayer ||
-            session != Meadworks.Crucible.Plugin.Session.Generation))
+            session != Cyribex.Crucible.Plugin.Session.Generation))
             Shutdown();
-        if (MeadworksInput.Pressed(Plugin.Settings.MenuKey,
+        if (CyribexInput.Pressed(Plugin.Settings.MenuKey,
             window?.IsOpen == true ? InputContext.WindowOpen : InputContext.Gameplay))
             { if (window?.IsOpen == true) window.Close(); else Open(); }
         if (window?.IsOpen != true) return;
         master?.SetValue(Plugin.Settings.Enabled.Value);
         // A language change forces a full redraw, so every caption is read again.
-        if (language != MeadworksBlockedOptions.Language)
+        if (language != CyribexBlockedOptions.Language)
         {
-            language = MeadworksBlockedOptions.Language;
+            language = CyribexBlockedOptions.Language;
             dirty = true;
         }
         // The skill set is polled once a second on unscaled time, so polling continues while the
@@ -474,7 +474,7 @@ internal static partial class HexWindow
         if (tab == "skills" && Time.unscaledTime >= nextSkills)
         {
             nextSkills = Time.unscaledTime + 1f;
-            string shape = MeadworksSkills.Registry.Revision + ":" + string.Join(",",
+            string shape = CyribexSkills.Registry.Revision + ":" + string.Join(",",
                 ((Character)Player.m_localPlayer).GetSkills().m_skills
                     .Where(definition => definition != null).Select(definition => (int)definition.m_skill));
             if (shape != skillShape) { skillShape = shape; dirty = true; }
@@ -497,19 +497,19 @@ internal static partial class HexWindow
     /// </summary>
     internal static void Open()
     {
-        if (!Plugin.Ready || !Plugin.Active || !MeadworksHeadless.AllowsUi || Player.m_localPlayer == null ||
+        if (!Plugin.Ready || !Plugin.Active || !CyribexHeadless.AllowsUi || Player.m_localPlayer == null ||
             UI.KitCanvas.Font == null) return;
         if (window?.Panel == null)
         {
             Shutdown();
             actor = Player.m_localPlayer;
-            session = Meadworks.Crucible.Plugin.Session.Generation;
+            session = Cyribex.Crucible.Plugin.Session.Generation;
             window = KitWindow.Create("Hex", new Vector2(980f, 680f));
             if (window == null) return;
             TMPro.TMP_Text title = UI.KitAlmanacDialog.Label(window.Panel, "Title", "Hex", new(20f, -12f), new(220f, 32f), 24f);
             if (UI.KitCanvas.Heading != null) title.font = UI.KitCanvas.Heading;
             master = UI.KitToggle.Create(window.Panel, "Master", Plugin.Settings.Enabled.Value,
-                value => MeadworksConfig.Amend(Plugin.Settings.Enabled, value), new(270f, -12f), new(160f, 32f),
+                value => CyribexConfig.Amend(Plugin.Settings.Enabled, value), new(270f, -12f), new(160f, 32f),
                 Ui("on"), Ui("off"));
             master.Tooltip("Hex", HexText.Text("enabled"));
             window.Focusable(master.Button, 1, 0);
@@ -660,8 +660,8 @@ internal static partial class HexWindow
     /// </summary>
     static void PadTabs()
     {
-        if (window?.IsOpen != true || !MeadworksInput.Allows(InputContext.WindowOpen) ||
-            MeadworksInput.Typing || UI.KitAlmanacDialog.Active != null) return;
+        if (window?.IsOpen != true || !CyribexInput.Allows(InputContext.WindowOpen) ||
+            CyribexInput.Typing || UI.KitAlmanacDialog.Active != null) return;
         GameObject selected = EventSystem.current?.currentSelectedGameObject;
         if (selected == null || !selected.activeInHierarchy ||
             !selected.transform.IsChildOf(window.Panel)) return;
@@ -671,15 +671,15 @@ internal static partial class HexWindow
         string[] values = VisibleTabs();
         int current = Array.IndexOf(values, tab);
         if (current < 0 || values.Length == 0) return;
-        if (MeadworksInput.PadDown(PadButton.BumperLeft))
+        if (CyribexInput.PadDown(PadButton.BumperLeft))
         {
-            MeadworksInput.PadConsume(PadButton.BumperLeft);
+            CyribexInput.PadConsume(PadButton.BumperLeft);
             // Wraps around. With 6 tabs, pressing left on tab 0 gives (0 + 6 - 1) % 6 = 5.
             Select(values[(current + values.Length - 1) % values.Length]);
         }
-        else if (MeadworksInput.PadDown(PadButton.BumperRight))
+        else if (CyribexInput.PadDown(PadButton.BumperRight))
         {
-            MeadworksInput.PadConsume(PadButton.BumperRight);
+            CyribexInput.PadConsume(PadButton.BumperRight);
             Select(values[(current + 1) % values.Length]);
         }
     }
@@ -708,7 +708,7 @@ internal static partial class HexWindow
             foreach ((Button Button, string Topic, string Caption) control in controls)
             {
                 KitControlDecision decision = KitButton.Block(control.Button,
-                    MeadworksMischief.Query("com.meadworks.hex", control.Topic, MischiefCategory.MovementAndPlayer),
+                    CyribexMischief.Query("com.cyribex.hex", control.Topic, MischiefCategory.Movement),
                     Plugin.Settings.Enabled.Value && HexMovement.Owned(Player.m_localPlayer));
                 Help(control.Button.gameObject, control.Caption, HexText.Text("local_time_minute"), decision.Tooltip);
             }
@@ -735,7 +735,7 @@ internal static partial class HexWindow
         string body = action == "event" ? "debug_confirm_event_body" : server
             ? "debug_confirm_" + action + "_body" : "debug_confirm_remote_" + action + "_body";
         UI.KitAlmanacTextEditor.Confirm(window, HexText.Text("debug_" + action), HexText.Text(body),
-            () => { if (actor == capturedActor && capturedActor == Player.m_localPlayer && session == capturedSession && capturedSession == Meadworks.Crucible.Plugin.Session.Generation && capturedNet == ZNet.instance) Result(action == "event" ? HexDebug.Execute(action, true, 0f) : HexDebug.Execute(action, true, debugRadius)); });
+            () => { if (actor == capturedActor && capturedActor == Player.m_localPlayer && session == capturedSession && capturedSession == Cyribex.Crucible.Plugin.Session.Generation && capturedNet == ZNet.instance) Result(action == "event" ? HexDebug.Execute(action, true, 0f) : HexDebug.Execute(action, true, debugRadius)); });
         return "";
     }
 
@@ -752,10 +752,10 @@ internal static partial class HexWindow
         if (window == null) return HexText.Text("actions_unavailable");
         Player currentActor = Player.m_localPlayer;
         ZNet currentNet = ZNet.instance;
-        long generation = Meadworks.Crucible.Plugin.Session.Generation;
+        long generation = Cyribex.Crucible.Plugin.Session.Generation;
         Minimap currentMap = Minimap.instance;
         UI.KitAlmanacTextEditor.Confirm(window, HexText.Text("map_reset"), HexText.Text("map_confirm_reset"),
-            () => { if (currentActor != Player.m_localPlayer || currentNet != ZNet.instance || generation != Meadworks.Crucible.Plugin.Session.Generation || currentMap != Minimap.instance) { Result(HexText.Text("map_unavailable")); return; } Result(HexMap.Execute(new[] { "map", "reset", "confirm" })); });
+            () => { if (currentActor != Player.m_localPlayer || currentNet != ZNet.instance || generation != Cyribex.Crucible.Plugin.Session.Generation || currentMap != Minimap.instance) { Result(HexText.Text("map_unavailable")); return; } Result(HexMap.Execute(new[] { "map", "reset", "confirm" })); });
         return "";
     }
 
@@ -769,19 +769,19 @@ internal static partial class HexWindow
             Help(button.gameObject, title, ActionHelp(id));
             // An id with no category gets no update closure. Its button is never blocked or
             // refreshed after binding.
-            MischiefCategory? category = id == "debug_build" ? MischiefCategory.SpawnAndItems :
-                id is "debug_kill" or "debug_drops" or "debug_tame" or "debug_event" ? MischiefCategory.Inflict :
-                id is "debug_fly" || id.StartsWith("time_", StringComparison.Ordinal) ? MischiefCategory.MovementAndPlayer :
-                id == "power" ? MischiefCategory.CreatureModifications :
-                id is "heal" or "rested" ? MischiefCategory.MovementAndPlayer :
+            MischiefCategory? category = id == "debug_build" ? MischiefCategory.World :
+                id is "debug_kill" or "debug_drops" or "debug_tame" or "debug_event" ? MischiefCategory.Combat :
+                id is "debug_fly" || id.StartsWith("time_", StringComparison.Ordinal) ? MischiefCategory.Movement :
+                id == "power" ? MischiefCategory.BossPower :
+                id is "heal" or "rested" ? MischiefCategory.Resource :
                 id is "reveal" or "reset" or "seed" or "poi" or "estimatepoi" ?
-                MischiefCategory.Information : null;
+                MischiefCategory.Reveal : null;
             if (category != null) updates[rect] = () =>
             {
                 bool enabled = id.StartsWith("debug_", StringComparison.Ordinal) ? HexDebug.Tools :
                     id == "seed" ? HexInformation.SeedPage : id is "reveal" or "reset" or "poi" or "estimatepoi" ? Plugin.Settings.MapTools.Value :
                     Plugin.Settings.QuickActions.Value;
-                BlockedOption option = MeadworksMischief.Query("com.meadworks.hex", id, category.Value);
+                BlockedOption option = CyribexMischief.Query("com.cyribex.hex", id, category.Value);
                 // When HexDebug.TimberInstalled is set, debug_build is held unusable. If
                 // permission alone would allow it, the tooltip states that reason instead.
                 bool timberOwned = id == "debug_build" && HexDebug.TimberInstalled;

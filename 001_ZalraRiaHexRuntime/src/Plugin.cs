@@ -90,7 +90,7 @@ namespace ZalraRia.Hex.Runtime
                 }
                 harmony = new Harmony(Guid);
                 // This patches every Harmony class in the assembly, including the tooltip and
-                // bounce hooks. UnpatchSelf in Shutdown removes them all together.
+                // bounce hooks. UnpatchAll in Shutdown removes them all together.
                 harmony.PatchAll(typeof(Plugin).Assembly);
                 EdgeWear.Register(registration);
                 Native.HexGhost.Initialize(registration, Logger);
@@ -183,7 +183,7 @@ namespace ZalraRia.Hex.Runtime
             Native.HexGhost.Shutdown();
             // Shutdown can run twice, from a failed Awake or Start and then from OnDestroy. The
             // null checks make the second pass skip objects that are already gone.
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(Guid);
             harmony = null;
             Settings = null;
             HexText.Shutdown();
@@ -242,7 +242,7 @@ namespace ZalraRia.Hex.Runtime.Native
         /// power require Ready, Active, Enabled, QuickActions, an owned local player and TryUse
         /// approval.
         /// </summary>
-        internal static string Execute(string[] args)
+        internal static string Execute(params string[] args)
         {
             if (args.Length == 0 || args[0].Equals("help", StringComparison.OrdinalIgnoreCase))
                 return HexText.Text("actions_help");
@@ -298,6 +298,10 @@ namespace ZalraRia.Hex.Runtime.Native
             }
             if (args[0].Equals("preset", StringComparison.OrdinalIgnoreCase))
                 return HexPresets.Execute(args);
+            if (args[0].Equals("policy", StringComparison.OrdinalIgnoreCase))
+                return args.Length >= 3 && args[1].Equals("players", StringComparison.OrdinalIgnoreCase) ? HexPolicy.SetPlayers(string.Join(" ", args.Skip(2)))
+                    : args.Length == 3 && Enum.TryParse(args[1], true, out MischiefCategory kind) && Enum.TryParse(args[2], true, out MischiefAccess access)
+                    ? HexPolicy.SetAccess(kind, access) : HexText.Text("policy_help");
             var local = Player.m_localPlayer;
             if (!Plugin.Ready || !Plugin.Active || Plugin.Settings?.Enabled.Value != true ||
                 !Plugin.Settings.QuickActions.Value ||

@@ -231,7 +231,7 @@ internal static class HexGhost
 	// Whether the host's policy towards vanilla peers currently blocks Ghost Mode.
 	private static bool VanillaBlocked()
 	{
-		var policy = Plugin.Settings?.GhostWithVanilla.Value ?? GhostVanillaPolicy.Normal;
+		var policy = Plugin.Settings?.GhostWithVanilla.Value ?? GhostVanillaRule.Default;
 		var read = TryReadRefusalPeerPresence(out var any);
 		return vanillaGrace.Blocks(policy, read, any, Time.realtimeSinceStartupAsDouble);
 	}
@@ -371,7 +371,7 @@ internal static class HexGhost
 
 				// Checking the status first keeps Result from being read on a faulted or cancelled
 				// task, where it would throw.
-				if (push.Task.Status == TaskStatus.RanToCompletion && push.Task.Result.State == OperationState.Ok && push.Task.Result.Reply)
+				if (push.Task.Status == TaskStatus.RanToCompletion && push.Task.Result.State == OperationState.Success && push.Task.Result.Reply)
 				{
 					publisher.Delivered(id, push.Revision);
 				}
@@ -436,7 +436,7 @@ internal static class HexGhost
 		// character named by another peer.
 		var claimed = peer != null && Key(peer.m_characterID) == request.Character;
 		// The movement policy is consulted only for a Confirm.
-		var preference = peer != null && request.Verb == GhostVerb.Confirm && peer.m_rpc != null
+		var preference = peer != null && request.Verb == GhostVerb.On && peer.m_rpc != null
 			&& CyribexMischief.DecideForPeer(peer.m_rpc, MischiefCategory.Movement).Allowed;
 		var answer = GhostDecision.Decide(request.Verb, authority, claimed, preference,
 			id != null && registry.CanAdmit(id), authority && VanillaBlocked());
@@ -529,7 +529,7 @@ internal static class HexGhost
 
 			var task = request;
 			request = null;
-			var ok = task.Status == TaskStatus.RanToCompletion && task.Result.State == OperationState.Ok;
+			var ok = task.Status == TaskStatus.RanToCompletion && task.Result.State == OperationState.Success;
 			requester.Completed(now, ok);
 			if (ok)
 			{

@@ -21,14 +21,14 @@ internal static class HexGrantHint
 	{
 		var decision = CyribexMischief.Decide("com.cyribex.hex", MischiefCategory.World);
 		return HexToolAccess.Allows(false, World, decision.Allowed,
-			decision.Reason == ConfigBlockReason.CyribexExtreme, false);
+			decision.Reason == ConfigBlockReason.NotHost, false);
 	}
 
 	internal static bool SpawnAllowed()
 	{
 		var decision = CyribexMischief.Decide("com.cyribex.hex", MischiefCategory.Spawning);
 		return HexToolAccess.Allows(false, Spawn, decision.Allowed,
-			decision.Reason == ConfigBlockReason.CyribexExtreme, false);
+			decision.Reason == ConfigBlockReason.NotHost, false);
 	}
 
 	internal static void Tick()
@@ -96,7 +96,7 @@ internal static class HexGrantHint
 			return;
 		}
 		var answer = task.Result;
-		if (answer.State != OperationState.Ok || answer.Reply == null)
+		if (answer.State != OperationState.Success || answer.Reply == null)
 		{
 			return;
 		}

@@ -129,7 +129,7 @@ namespace ZalraRia.Hex.Runtime.Native
       {
         Player local = Player.m_localPlayer;
         if (!HexMovement.Owned(local) || !Finite(local.transform.position) ||
-            !CyribexMischief.Decide("com.cyribex.hex", MischiefCategory.Help).Allowed) return false;
+            !CyribexMischief.Decide("com.cyribex.hex", MischiefCategory.Combat).Allowed) return false;
         actor = new Actor { Id = local.m_nview.GetZDO().m_uid, Profile = local.GetPlayerID(), Position = local.transform.position };
         return true;
       }
@@ -137,9 +137,9 @@ namespace ZalraRia.Hex.Runtime.Native
       peer = net.GetPeers().FirstOrDefault(p => p != null && p.IsReady() && p.m_uid == uid && p.m_rpc != null && p.m_rpc.IsConnected());
       string platform = peer?.m_socket?.GetHostName();
       if (peer == null || string.IsNullOrWhiteSpace(platform) || ZDOMan.instance == null) return false;
-      var mischief = CyribexMischief.DecideForPeer(peer.m_rpc, MischiefCategory.Help);
+      var mischief = CyribexMischief.DecideForPeer(peer.m_rpc, MischiefCategory.Combat);
       if (!HexToolAccess.Allows(context.IsAdmin && net.IsAdmin(platform), AdminPermissionLink.Has(platform, "world"),
-          mischief.Allowed, mischief.Reason == ConfigBlockReason.NotImplemented, true)) return false;
+          mischief.Allowed, mischief.Reason == ConfigBlockReason.NotHost, true)) return false;
       ZDO zdo = ZDOMan.instance.GetZDO(peer.m_characterID);
       if (zdo == null || zdo.m_uid != peer.m_characterID || zdo.GetBool(ZDOVars.s_dead, false) ||
           zdo.GetOwner() != peer.m_uid) return false;
@@ -338,8 +338,8 @@ namespace ZalraRia.Hex.Runtime.Native
           if (sent.Task.Status == TaskStatus.RanToCompletion && sent.Task.Result.State == OperationState.Success)
             work.Tally.Record(sent.Size, HexBatchState.Completed, sent.Task.Result.Reply);
           else if (sent.Task.Status == TaskStatus.RanToCompletion && sent.Task.Result.State == OperationState.Rejected)
-            work.Tally.Record(sent.Size, HexBatchState.Rejected, default);
-          else work.Tally.Record(sent.Size, HexBatchState.Uncertain, default);
+            work.Tally.Record(sent.Size, HexBatchState.Refused, default);
+          else work.Tally.Record(sent.Size, HexBatchState.Unknown, default);
         }
         work.Sent.Clear();
         // Throwing here sends an uncertain tally down the same path as a send failure, so

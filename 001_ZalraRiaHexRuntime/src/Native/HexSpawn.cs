@@ -36,9 +36,9 @@ internal static class HexSpawn {
         // Amounts above the threshold need the command repeated with "confirm".
         if (!confirmed && value.Amount > Plugin.Settings.ConfirmSpawnAbove.Value) return HexText.Format("spawn_confirm", value.Amount);
         ZalraRia.Cyribex.Crucible.MischiefDecision mischief = CyribexMischief.Decide("com.cyribex.hex",
-            MischiefCategory.World);
+            MischiefCategory.Item);
         if (mischief.Allowed && !CyribexMischief.TryUse("com.cyribex.hex", "Spawn.Create",
-                MischiefCategory.World, HexText.Text("label_spawning"))) return HexText.Text("spawn_denied");
+                MischiefCategory.Item, HexText.Text("label_spawning"))) return HexText.Text("spawn_denied");
         Reset();
         request = value; actor = Player.m_localPlayer; net = ZNet.instance; generation = ZalraRia.Cyribex.Crucible.Plugin.Session.Generation;
         profile = actor.GetPlayerID();
@@ -67,7 +67,7 @@ internal static class HexSpawn {
         // Items take inventory or drop, and creatures take tame or wild.
         if (!item && !creature || item && flight != "inventory" && flight != "drop" ||
             creature && flight != "tame" && flight != "wild") return HexText.Text("spawn_help");
-        return Request(new HexSpawnRequest(item ? HexSpawnKind.Item : HexSpawnKind.Creature, args[2], level, amount,
+        return Request(new HexSpawnRequest(item ? HexSpawnKind.Item : HexSpawnKind.Creature, args[2], amount, level,
             flight == "tame", flight == "inventory"), args.Length == 7);
     }
 
@@ -97,7 +97,7 @@ internal static class HexSpawn {
                 OperationResult<HexSpawnReply> outcome = completed.GetAwaiter().GetResult();
                 // The reply must not exceed the request, and Partial must equal Created != Amount.
                 // For example, 3 of 5 created requires Partial true.
-                if (outcome.State != OperationState.Succeeded || outcome.Identity == null || outcome.Reply == null ||
+                if (outcome.State != OperationState.Success || outcome.Identity == null || outcome.Reply == null ||
                     outcome.Reply.Created > request.Amount || outcome.Reply.Partial != (outcome.Reply.Created != request.Amount)) {
                     Notice(HexText.Text("spawn_failed")); Reset(); return;
                 }

@@ -4,7 +4,7 @@ namespace ZalraRia.Hex.Runtime.Native
 	using System.Collections.Generic;
 	using System.Globalization;
 	using System.Linq;
-	using ZalraRia.Meadworks.Crucible;
+	using ZalraRia.Cyribex.Crucible;
 	using global::BepInEx.Logging;
 	using UnityEngine;
 
@@ -24,8 +24,8 @@ namespace ZalraRia.Hex.Runtime.Native
 		internal static void Initialize(ProductRegistration registration, ManualLogSource logger)
 		{
 			log = logger;
-			MeadworksMischief.Cheats.Tag("com.meadworks.hex", "Spawn.Create", MischiefCategory.Item);
-			operation = Plugin.Services.Operations.Register(registration, new OperationDescriptor("meadworks.hex.spawn", HexSpawnData.Version), new Codec(), Start, Recover);
+			CyribexMischief.Cheats.Tag("com.cyribex.hex", "Spawn.Create", MischiefCategory.Item);
+			operation = Plugin.Services.Operations.Register(registration, new OperationDescriptor("cyribex.hex.spawn", HexSpawnData.Version), new Codec(), Start, Recover);
 		}
 		private sealed class Codec : IOperationCodec<HexSpawnRequest, HexSpawnReply>
 		{
@@ -65,14 +65,14 @@ namespace ZalraRia.Hex.Runtime.Native
 			auditActor = "host";
 			var net = ZNet.instance;
 			var session = Plugin.Session;
-			if (!Plugin.Ready || !Plugin.Active || Plugin.Settings?.Enabled.Value != true ||
+			if (!Runtime.Plugin.Ready || !Runtime.Plugin.Active || Runtime.Plugin.Settings?.Enabled.Value != true ||
 				net == null || !net.IsServer() || (expected != null && net != expected) ||
 				!session.AuthorityReady || !session.IsAuthority || context.Session.Generation != session.Generation ||
 				context.Session.WorldId != session.WorldId) return false;
 			if (context.IsLocal)
 			{
 				var player = Player.m_localPlayer;
-				if (!HexMovement.Owned(player) || !MeadworksMischief.Decide("com.meadworks.hex", MischiefCategory.Item).Allowed) return false;
+				if (!HexMovement.Owned(player) || !CyribexMischief.Decide("com.cyribex.hex", MischiefCategory.Item).Allowed) return false;
 				actor = Of(player); return true;
 			}
 			// SenderId must parse as the uid of a ready, connected peer.
@@ -80,7 +80,7 @@ namespace ZalraRia.Hex.Runtime.Native
 			var peer = net.GetPeers().FirstOrDefault(p => p != null && p.IsReady() && p.m_uid == uid && p.m_rpc != null && p.m_rpc.IsConnected());
 			if (peer == null || ZNetScene.instance == null) return false;
 			var host = peer.m_socket?.GetHostName() ?? "";
-			var network = MeadworksMischief.DecideForPeer(peer.m_rpc, MischiefCategory.Item);
+			var network = CyribexMischief.DecideForPeer(peer.m_rpc, MischiefCategory.Item);
 			if (!HexToolAccess.Allows(host.Length > 0 && net.IsAdmin(host), AdminPermissionLink.Has(host, "spawn"), network.Allowed, network.Reason == ConfigBlockReason.NotHost, false)) return false;
 			/* Keep the stable network identity; display names are not authority. */
 			auditActor = peer.m_socket?.GetHostName() ?? "";
@@ -136,7 +136,7 @@ namespace ZalraRia.Hex.Runtime.Native
 		{
 			try
 			{
-				if (!string.IsNullOrWhiteSpace(actor) && HexSpawnData.Valid(request) && Plugin.Services.Capabilities.TryResolve<Action<string, string, string, int, int, int, bool, bool>>("meadworks.thing.hex_spawn_audit", HexSpawnData.Version, out var notice) && notice != null)
+				if (!string.IsNullOrWhiteSpace(actor) && HexSpawnData.Valid(request) && Plugin.Services.Capabilities.TryResolve<Action<string, string, string, int, int, int, bool, bool>>("cyribex.thing.hex_spawn_audit", HexSpawnData.Version, out var notice) && notice != null)
 					notice(actor, request.Kind == HexSpawnKind.Item ? "item" : "creature", request.Prefab, request.Amount, created, request.Level, request.Tamed, created > 0);
 			}
 			catch { log?.LogDebug("Optional Thing spawn audit unavailable; creation will not retry."); }

@@ -149,7 +149,7 @@ namespace ZalraRia.Hex.Runtime.Native
                     HexMovement.Owned(Player.m_localPlayer) && ZNet.instance != null &&
                     Cyribex.Crucible.Plugin.Session.AuthorityReady &&
                     Cyribex.Crucible.Plugin.Session.WorldId != 0L &&
-                    CyribexAuthority.ProductActive("com.cyribex.hex", ref reason);
+                    CyribexAuthority.ProductActive("com.cyribex.hex", out reason);
             }
         }
         private static bool Allowed
