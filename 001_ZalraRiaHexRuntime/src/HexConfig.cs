@@ -65,7 +65,7 @@ public sealed class HexConfig
         rows["map_tools"] = MapTools;
         rows["debug_tools"] = DebugTools;
         rows["spawning"] = Spawning;
-        foreach (string key in HexSourceImport.ToggleKeys.Values.Distinct())
+        foreach (string key in HexSourceImport.ToggleKeys.Values.Concat(preferences.Where(pair => pair.Value.SettingType == typeof(int)).Select(pair => pair.Key)).Distinct())
             hotkeys[key] = config.Bind("Hotkeys", key, KeyboardShortcut.Empty, "Toggles " + Describe(key).ToLowerInvariant() + ".");
         ActionHotkeys = HexActionKeys.Keys.ToDictionary(key => key,
             key => config.Bind("Actions", key, KeyboardShortcut.Empty, "Runs " + key + "."), StringComparer.Ordinal);
