@@ -34,23 +34,19 @@ public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
     public bool Equals(ConfigDefinition other) => other is not null && Section == other.Section && Key == other.Key;
     public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
     public override int GetHashCode() => HashCode.Combine(Section, Key);
-    public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a is null ? b is null : a.Equals(b);
-    public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
     public override string ToString() => Section + "." + Key;
 }
 
 public class ConfigDescription
 {
-    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
     {
         Description = description ?? throw new ArgumentNullException(nameof(description));
         AcceptableValues = acceptableValues;
-        Tags = tags ?? Array.Empty<object>();
     }
 
     public string Description { get; }
     public AcceptableValueBase AcceptableValues { get; }
-    public object[] Tags { get; }
     public static ConfigDescription Empty { get; } = new("");
 }
 
@@ -85,23 +81,6 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     public override bool IsValid(object value) => value is T typed && MinValue.CompareTo(typed) <= 0 && MaxValue.CompareTo(typed) >= 0;
     public override string ToDescriptionString() =>
         "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
-}
-
-public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-{
-    public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-    {
-        if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-        AcceptableValues = acceptableValues;
-    }
-
-    public virtual T[] AcceptableValues { get; }
-
-    // A value outside the list becomes the first acceptable value.
-    public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-    public override bool IsValid(object value) => value is T typed && AcceptableValues.Any(item => item.Equals(typed));
-    public override string ToDescriptionString() =>
-        "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(item => TomlTypeConverter.ConvertToString(item, typeof(T))));
 }
 
 public abstract class ConfigEntryBase
@@ -188,8 +167,6 @@ public class ConfigFile
     readonly BepInPlugin owner;
     bool loading;
 
-    public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
     public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
     {
         ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
@@ -202,7 +179,6 @@ public class ConfigFile
     public bool SaveOnConfigSet { get; set; } = true;
     public ICollection<ConfigDefinition> Keys => entries.Keys;
     public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-    public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
         Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));

@@ -65,8 +65,6 @@ public static class TomlTypeConverter
         throw new InvalidOperationException("Cannot convert from type " + valueType.Name);
     }
 
-    public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-
     public static object ConvertToValue(string value, Type valueType)
     {
         if (value == null) throw new ArgumentNullException(nameof(value));

@@ -51,7 +51,8 @@ public static class CyribexConversion
         if (!CyribexAuthority.ProductActive(registration.ProductId, out var reason)) throw new InvalidOperationException(CyribexBlockedOptions.Reason(reason));
         if (registrations.ContainsKey(registration.Id)) throw new InvalidOperationException("Conversion " + registration.Id + " is already registered.");
         registrations.Add(registration.Id, registration);
-        return new Lease(() => { if (registrations.TryGetValue(registration.Id, out var current) && current == registration) registrations.Remove(registration.Id); });
+        // Its stored preview goes with it, so a later registration of the id never applies it.
+        return new Lease(() => { if (registrations.TryGetValue(registration.Id, out var current) && current == registration) { registrations.Remove(registration.Id); Screen.previews.Remove(registration.Id); } });
     }
 
     /// <summary>Values keyed "Section.Key" written into a BepInEx config file.</summary>
@@ -60,7 +61,7 @@ public static class CyribexConversion
     /// <summary>Stand-in only: the import screen as the host drives it (`import KIND [apply]`).</summary>
     public static class Screen
     {
-        private static readonly Dictionary<string, object> previews = new(StringComparer.Ordinal);
+        internal static readonly Dictionary<string, object> previews = new(StringComparer.Ordinal);
 
         public static IReadOnlyList<string> Offered => registrations.Values.Where(Available).Select(item => item.Id).OrderBy(id => id, StringComparer.Ordinal).ToArray();
 

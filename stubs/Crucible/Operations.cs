@@ -143,7 +143,7 @@ public sealed class CruciblePeerCommandClient
 
 internal static class Router
 {
-    internal abstract class Handler { internal OperationDescriptor Descriptor; }
+    internal abstract class Handler { }
 
     private sealed class Handler<TRequest, TReply> : Handler
     {
@@ -168,7 +168,7 @@ internal static class Router
         if (registration == null || descriptor == null || codec == null || run == null) throw new ArgumentNullException(nameof(registration), "Registration, descriptor, codec and handler are required.");
         if (!registration.IsActive) throw new InvalidOperationException("Product " + registration.Metadata.Id + " is not active.");
         if (handlers.ContainsKey(descriptor.Id)) throw new InvalidOperationException(descriptor.Id + " already has a handler.");
-        var handler = new Handler<TRequest, TReply> { Descriptor = descriptor, Codec = codec, Run = run, Recover = recover };
+        var handler = new Handler<TRequest, TReply> { Codec = codec, Run = run, Recover = recover };
         handlers.Add(descriptor.Id, handler);
         return registration.Own(new Lease(() =>
         {

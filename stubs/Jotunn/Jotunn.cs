@@ -19,28 +19,18 @@ namespace Jotunn.Utils
 
 namespace Jotunn.Configs
 {
-    // A requirement of a custom recipe or piece: an item name and how many are needed.
-    public class RequirementConfig
-    {
-        public string Item { get; set; } = "";
-        public int Amount { get; set; } = 1;
-    }
+    // A requirement of a custom recipe or piece.
+    public class RequirementConfig { }
 }
 
 namespace Jotunn.Entities
 {
     // Base of the things a mod registers with Jotunn's managers.
-    public abstract class CustomEntity
-    {
-        public string SourceModGuid { get; set; } = "";
-    }
+    public abstract class CustomEntity { }
 }
 
 namespace Jotunn.Managers
 {
-    // Jotunn's manager interface; each manager sets itself up once.
-    public interface IManager
-    {
-        void Init();
-    }
+    // Jotunn's manager interface.
+    public interface IManager { }
 }

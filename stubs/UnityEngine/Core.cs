@@ -4,17 +4,14 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine;
 
 [Flags]
-public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
-public enum LogType { Error, Assert, Warning, Log, Exception }
+public enum LogType { Error, Warning, Exception }
 
-[AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-[AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public sealed class RequireComponent(Type type) : Attribute { public Type m_Type0 = type; }
 
@@ -31,7 +28,6 @@ public class Object
 
     public virtual string name { get => objectName; set => objectName = value ?? ""; }
     public HideFlags hideFlags { get; set; }
-    public int GetInstanceID() => id;
     public override string ToString() => destroyed ? "null" : $"{name} ({GetType().FullName})";
     public override bool Equals(object other) => ReferenceEquals(this, other) || other is null && destroyed;
     public override int GetHashCode() => id;
@@ -48,26 +44,16 @@ public class Object
         Engine.Doomed.Add((obj, Time.time + Math.Max(0f, t)));
     }
     public static void DestroyImmediate(Object obj) => Engine.Retire(obj);
-    public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.Retire(obj);
     public static void DontDestroyOnLoad(Object target) { }
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Engine.Copy(original, null, false, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Copy(original, parent, false, null);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-        (T)Engine.Copy(original, parent, worldPositionStays, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         (T)Engine.Copy(original, null, true, (position, rotation));
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        (T)Engine.Copy(original, parent, true, (position, rotation));
-    public static Object Instantiate(Object original) => Engine.Copy(original, null, false, null);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Engine.Copy(original, null, true, (position, rotation));
 
     // Live objects of the type; components of inactive GameObjects only with includeInactive.
     public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
     public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
         Live.OfType<T>().Where(o => !o.destroyed && (includeInactive || o is not Component c || c.gameObject == null || c.gameObject.activeInHierarchy)).ToArray();
-    public static Object[] FindObjectsOfType(Type type) => Live.Where(o => !o.destroyed && type.IsInstanceOfType(o) && (o is not Component c || c.gameObject.activeInHierarchy)).ToArray();
-    public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>(false).FirstOrDefault();
 }
 
 public sealed class GameObject : Object
@@ -86,7 +72,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => transformField;
-    public GameObject gameObject => this;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
     public bool CompareTag(string tag) => this.tag == tag;
@@ -115,10 +100,7 @@ public sealed class GameObject : Object
 
     public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
     public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
-    public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
     public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-    public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-    public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
 
     internal IEnumerable<GameObject> Below(bool includeInactive)
     {
@@ -127,20 +109,14 @@ public sealed class GameObject : Object
         foreach (var child in transformField.children.ToArray())
             foreach (var go in child.gameObject.Below(includeInactive)) yield return go;
     }
-    public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-    public Component GetComponentInChildren(Type type, bool includeInactive = false) =>
-        Below(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c != null);
-    public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => Below(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
 
     internal IEnumerable<GameObject> Above(bool includeInactive)
     {
         for (var t = transformField; t != null; t = t.parentField)
             if (includeInactive || t.gameObject.activeInHierarchy) yield return t.gameObject;
     }
-    public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
     public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInParent<T>(bool includeInactive = false) => Above(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
 
@@ -157,22 +133,14 @@ public class Component : Object
     public GameObject gameObject { get; internal set; }
     public Transform transform => gameObject?.transformField;
     public override string name { get => gameObject?.name ?? base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
     public bool CompareTag(string tag) => gameObject.CompareTag(tag);
 
-    public Component GetComponent(Type type) => gameObject.GetComponent(type);
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-    public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-    public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
     public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
     public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
-    public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
 }
 
 public class Behaviour : Component
@@ -194,7 +162,6 @@ public class Behaviour : Component
 public class MonoBehaviour : Behaviour
 {
     internal bool started;
-    public bool useGUILayout { get; set; } = true;
 }
 
 public class ScriptableObject : Object
@@ -211,7 +178,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localScale { get; set; } = Vector3.one;
 
     public Transform parent { get => parentField; set => SetParent(value, true); }
-    public Transform root => parentField == null ? this : parentField.root;
     public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
     public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
@@ -223,10 +189,8 @@ public class Transform : Component, IEnumerable
         parentField.children.Remove(this);
         parentField.children.Insert(Math.Clamp(index, 0, parentField.children.Count), this);
     }
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (p == parentField || p != null && p.IsChildOf(this)) return;
@@ -255,13 +219,9 @@ public class Transform : Component, IEnumerable
         get => parentField == null ? localRotation : parentField.rotation * localRotation;
         set => localRotation = parentField == null ? value : Quaternion.Inverse(parentField.rotation) * value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
     // Rotation is ignored when scales are combined.
     public Vector3 lossyScale => parentField == null ? localScale : Vector3.Scale(parentField.lossyScale, localScale);
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
 
     public Vector3 TransformPoint(Vector3 p)
     {
@@ -273,8 +233,6 @@ public class Transform : Component, IEnumerable
         var q = Quaternion.Inverse(localRotation) * ((parentField == null ? p : parentField.InverseTransformPoint(p)) - localPosition);
         return new Vector3(Div(q.x, localScale.x), Div(q.y, localScale.y), Div(q.z, localScale.z));
     }
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
     public Transform Find(string path)
@@ -289,8 +247,6 @@ public class Transform : Component, IEnumerable
 
 public sealed class RectTransform : Transform
 {
-    public enum Axis { Horizontal, Vertical }
-    public enum Edge { Left, Right, Top, Bottom }
 
     public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
     public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
@@ -319,12 +275,6 @@ public sealed class RectTransform : Transform
             return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
         }
     }
-    public void SetSizeWithCurrentAnchors(Axis axis, float size)
-    {
-        var s = sizeDelta; var p = ParentSize; var span = anchorMax - anchorMin;
-        if (axis == Axis.Horizontal) s.x = size - p.x * span.x; else s.y = size - p.y * span.y;
-        sizeDelta = s;
-    }
 }
 
 public static class Screen
@@ -338,7 +288,6 @@ public static class Debug
     // Stand-in only: every message logged, for the host to print.
     public static event Action<LogType, string> Logged;
     static void Emit(LogType type, object message) => Logged?.Invoke(type, message?.ToString() ?? "Null");
-    public static void Log(object message) => Emit(LogType.Log, message);
     public static void LogWarning(object message) => Emit(LogType.Warning, message);
     public static void LogError(object message) => Emit(LogType.Error, message);
     public static void LogException(Exception exception) => Emit(LogType.Exception, exception);
@@ -350,11 +299,8 @@ public static class Time
     public static float time { get; internal set; }
     public static float deltaTime { get; internal set; }
     public static float unscaledTime { get; internal set; }
-    public static float unscaledDeltaTime { get; internal set; }
     public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
     public static double realtimeSinceStartupAsDouble { get; internal set; }
-    public static double timeAsDouble => time;
-    public static float fixedTime { get; internal set; }
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float timeScale { get; set; } = 1f;
 }

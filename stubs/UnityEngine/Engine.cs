@@ -20,12 +20,10 @@ public static class Engine
     public static void Frame(float deltaTime)
     {
         Time.frameCount++;
-        Time.unscaledDeltaTime = deltaTime;
         Time.unscaledTime += deltaTime;
         Time.realtimeSinceStartupAsDouble += deltaTime;
         Time.deltaTime = deltaTime * Time.timeScale;
         Time.time += Time.deltaTime;
-        Time.fixedTime = Time.time;
         foreach (var b in Behaviours())
             if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
         foreach (var message in new[] { "Update", "LateUpdate", "FixedUpdate" })

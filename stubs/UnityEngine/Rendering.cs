@@ -11,9 +11,9 @@ namespace UnityEngine.Rendering
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
     public enum CullMode { Off, Front, Back }
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off, BlendProbes }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
@@ -37,23 +37,12 @@ namespace UnityEngine
     {
         readonly Dictionary<string, object> properties = new();
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source)
-        {
-            shader = source.shader; renderQueue = source.renderQueue; name = source.name;
-            foreach (var p in source.properties) properties[p.Key] = p.Value;
-        }
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         T Get<T>(string key) => properties.TryGetValue(key, out var v) && v is T t ? t : default;
-        public bool HasProperty(string key) => properties.ContainsKey(key);
         public void SetInt(string key, int value) => properties[key] = value;
-        public int GetInt(string key) => Get<int>(key);
-        public void SetFloat(string key, float value) => properties[key] = value;
-        public float GetFloat(string key) => Get<float>(key);
         public void SetColor(string key, Color value) => properties[key] = value;
-        public Color GetColor(string key) => properties.TryGetValue(key, out var v) && v is Color c ? c : Color.white;
         public void SetTexture(string key, Texture value) => properties[key] = value;
         public Texture GetTexture(string key) => Get<Texture>(key);
     }
@@ -77,9 +66,8 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new() { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
+            new() { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size) };
     }
 
     public sealed class Mesh : Object
@@ -89,16 +77,12 @@ namespace UnityEngine
         public Mesh() { }
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
-        public int vertexCount => vertexArray.Length;
         public Vector3[] vertices { get => (Vector3[])vertexArray.Clone(); set => vertexArray = (Vector3[])value.Clone(); }
         public int[] triangles { get => (int[])triangleArray.Clone(); set => triangleArray = (int[])value.Clone(); }
         public Color[] colors { get; set; } = Array.Empty<Color>();
         public void SetVertices(List<Vector3> inVertices) => vertexArray = inVertices.ToArray();
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetColors(List<Color32> inColors) => colors = inColors.Select(c => (Color)c).ToArray();
         public void SetTriangles(List<int> inTriangles, int submesh) => triangleArray = inTriangles.ToArray();
-        public void SetTriangles(int[] inTriangles, int submesh) => triangleArray = (int[])inTriangles.Clone();
-        public void Clear() { vertexArray = Array.Empty<Vector3>(); triangleArray = Array.Empty<int>(); colors = Array.Empty<Color>(); }
         public void RecalculateBounds()
         {
             if (vertexArray.Length == 0) { bounds = default; return; }
@@ -111,10 +95,7 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] materials = Array.Empty<Material>();
-        public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => materials.FirstOrDefault(); set => materials = value == null ? Array.Empty<Material>() : new[] { value }; }
-        public Material[] sharedMaterials { get => (Material[])materials.Clone(); set => materials = (Material[])value.Clone(); }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
@@ -124,13 +105,11 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         // World bounds of the shape.
         public virtual Bounds bounds => new(transform.position, Vector3.zero);
         protected Bounds Box(Vector3 center, Vector3 size)
@@ -167,15 +146,12 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         public override Bounds bounds => sharedMesh == null ? base.bounds : Box(sharedMesh.bounds.center, sharedMesh.bounds.size);
     }
 
     public sealed class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         // The first enabled camera tagged "MainCamera".
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
         // A plain perspective projection onto the screen; z is the depth in front of the camera.
@@ -199,8 +175,6 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode) => velocity += mode switch
         {
             ForceMode.VelocityChange => force,
@@ -230,15 +204,15 @@ namespace UnityEngine
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
     }
 
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
+    public enum ParticleSystemSimulationSpace { Local, World }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         // Module state lives here; the module structs write through to it.
         internal bool playOnAwake = true, loop = true, startSize3D, emissionOn = true, shapeOn = true, colorOn, rotationOn;
-        internal float duration = 5f, startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f;
+        internal float duration = 5f, startSizeX = 1f, startSizeY = 1f;
         internal int maxParticles = 1000;
         internal MinMaxCurve startLifetime = 5f, gravityModifier = 0f, rotationZ = 0f;
         internal ParticleSystemSimulationSpace simulationSpace;
@@ -254,13 +228,11 @@ namespace UnityEngine
 
         public void Play() => Play(true);
         public void Play(bool withChildren) => isPlaying = true;
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             isPlaying = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
         }
-        public void Clear() => particleCount = 0;
         public bool IsAlive() => IsAlive(true);
         public bool IsAlive(bool withChildren) => isPlaying || particleCount > 0;
         public void Emit(int count) => particleCount = Math.Min(maxParticles, particleCount + Math.Max(0, count));
@@ -287,7 +259,6 @@ namespace UnityEngine
             public bool startSize3D { get => s.startSize3D; set => s.startSize3D = value; }
             public MinMaxCurve startSizeX { get => s.startSizeX; set => s.startSizeX = value.constant; }
             public MinMaxCurve startSizeY { get => s.startSizeY; set => s.startSizeY = value.constant; }
-            public MinMaxCurve startSizeZ { get => s.startSizeZ; set => s.startSizeZ = value.constant; }
         }
         public struct EmissionModule
         {

@@ -12,11 +12,9 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft, Top, TopRight, TopJustified, Left, Center, Right, Justified, BottomLeft, Bottom, BottomRight,
-        BottomJustified, MidlineLeft, Midline, MidlineRight, CaplineLeft, Capline, CaplineRight,
+        TopLeft, Top, Left, Center,
     }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    public enum TextOverflowModes { Overflow, Truncate }
 
     public class TMP_FontAsset : ScriptableObject { }
 
@@ -28,32 +26,15 @@ namespace TMPro
         public bool richText { get; set; } = true;
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
-        public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }
-        public bool enableWordWrapping { get; set; } = true;
         public Vector4 margin { get; set; }
-        public void SetText(string text) => this.text = text;
 
-        // What is shown: the text without rich-text tags.
-        public string GetParsedText() => richText ? tags.Replace(value, "") : value;
-        public float preferredWidth => GetPreferredValues().x;
-        public float preferredHeight => GetPreferredValues(value, rectTransform.rect.width, 0f).y;
-        public Vector2 GetPreferredValues() => GetPreferredValues(value);
-        public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(value, width, height);
-        public Vector2 GetPreferredValues(string text, float width, float height)
+        public Vector2 GetPreferredValues(string text)
         {
             var lines = (richText ? tags.Replace(text ?? "", "") : text ?? "").Split('\n');
-            float charWidth = fontSize * 0.5f, widest = 0f; int count = 0;
-            foreach (var line in lines)
-            {
-                float w = line.Length * charWidth;
-                widest = Math.Max(widest, w);
-                count += enableWordWrapping && width > 0f && w > width && !float.IsInfinity(width) ? (int)Math.Ceiling(w / width) : 1;
-            }
-            if (enableWordWrapping && width > 0f && !float.IsInfinity(width)) widest = Math.Min(widest, width);
-            return new Vector2(widest + margin.x + margin.z, count * fontSize * 1.2f + margin.y + margin.w);
+            float widest = lines.Max(line => line.Length) * (fontSize * 0.5f);
+            return new Vector2(widest + margin.x + margin.z, lines.Length * fontSize * 1.2f + margin.y + margin.w);
         }
     }
 
@@ -62,23 +43,19 @@ namespace TMPro
     public class TMP_InputField : Selectable
     {
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
-        [Serializable] public class SubmitEvent : UnityEvent<string> { }
 
         string value = "";
         public OnChangeEvent onValueChanged { get; set; } = new();
-        public SubmitEvent onEndEdit { get; set; } = new();
         public TMP_Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
         public bool isFocused => EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject;
-        public string text { get => value; set => Set(value, true); }
-        public void SetTextWithoutNotify(string input) => Set(input, false);
-        void Set(string input, bool notify)
+        public string text { get => value; set => Set(value); }
+        void Set(string input)
         {
             input ??= "";
             if (input == value) return;
             value = input;
             if (textComponent != null) textComponent.text = input;
-            if (notify) onValueChanged.Invoke(input);
+            onValueChanged.Invoke(input);
         }
     }
 }

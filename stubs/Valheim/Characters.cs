@@ -5,7 +5,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 public class HitData
 {
@@ -296,8 +295,7 @@ public class Player : Humanoid
     public class Food
     {
         public string m_name = "";
-        public ItemDrop.ItemData m_item;
-        public float m_time, m_health, m_stamina, m_eitr;
+        public float m_time, m_health;
     }
 
     public static Player m_localPlayer;
@@ -494,7 +492,7 @@ public class Player : Humanoid
 
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area }
+    public enum AttackType { Horizontal, Projectile, None, Area }
 
     public AttackType m_attackType;
     public float m_attackRange = 2f;
@@ -664,15 +662,13 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType
     {
-        None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Crossbows, ElementalMagic, BloodMagic, Unarmed,
-        Pickaxes, WoodCutting, Jump, Sneak, Run, Swim, Fishing, Cooking, Farming, Crafting, Ride, All = 999,
+        None, Swords, Blocking, WoodCutting, Jump, Sneak, Run,
     }
 
     public class SkillDef
     {
         public SkillType m_skill;
         public Sprite m_icon;
-        public string m_description = "";
     }
 
     public class Skill
@@ -786,10 +782,7 @@ public class Destructible : MonoBehaviour
 // Spawners (with a Destructible) and build pieces: markers here.
 public class SpawnArea : MonoBehaviour { }
 
-public class Piece : MonoBehaviour
-{
-    public string m_name = "";
-}
+public class Piece : MonoBehaviour { }
 
 public class Fish : MonoBehaviour
 {

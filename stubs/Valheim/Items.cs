@@ -11,8 +11,7 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs, Trophy, TwoHandedWeapon,
-            Torch, Misc, Shoulder, Utility, Tool, Fish,
+            None, Material, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, TwoHandedWeapon, Torch, Shoulder, Tool,
         }
 
         public class SharedData
@@ -124,7 +123,7 @@ public class Inventory
     public int FreeStackSpace(ItemDrop.ItemData item) =>
         Stacks(item).Sum(i => i.m_shared.m_maxStackSize - i.m_stack) + GetEmptySlots() * Mathf.Max(1, item.m_shared.m_maxStackSize);
 
-    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1) => FreeStackSpace(item) >= (stack < 0 ? item.m_stack : stack);
+    public bool CanAddItem(ItemDrop.ItemData item) => FreeStackSpace(item) >= item.m_stack;
 
     // Adds the whole stack, topping up matching stacks first; false (nothing added) when it does not fit.
     public bool AddItem(ItemDrop.ItemData item)
@@ -190,6 +189,5 @@ public class ObjectDB : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i != null && i.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i != null && i.name.GetStableHashCode() == hash);
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(e => e != null && e.NameHash() == nameHash);
 }

@@ -54,7 +54,6 @@ public static class ZDOVars
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_scaleHash = "scale".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
     public static readonly int s_durability = "durability".GetStableHashCode();
@@ -75,7 +74,6 @@ public class ZDO
     public bool IsValid() => valid;
     public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
-    public bool HasOwner() => owner != 0;
     public bool IsOwner() => owner != 0 && ZDOMan.instance != null && owner == ZDOMan.instance.GetSessionID();
     public int GetPrefab() => prefab;
     public void SetPrefab(int hash) => prefab = hash;
@@ -86,26 +84,17 @@ public class ZDO
 
     public void Set(string name, int value) => values[name.GetStableHashCode()] = value;
     public void Set(string name, long value) => values[name.GetStableHashCode()] = value;
-    public void Set(string name, float value) => values[name.GetStableHashCode()] = value;
-    public void Set(string name, bool value) => values[name.GetStableHashCode()] = value;
     public void Set(string name, string value) => values[name.GetStableHashCode()] = value;
-    public void Set(string name, Vector3 value) => values[name.GetStableHashCode()] = value;
-    public void Set(string name, Quaternion value) => values[name.GetStableHashCode()] = value;
     public void Set(int hash, int value) => values[hash] = value;
     public void Set(int hash, long value) => values[hash] = value;
     public void Set(int hash, float value) => values[hash] = value;
     public void Set(int hash, bool value) => values[hash] = value;
     public void Set(int hash, string value) => values[hash] = value;
     public void Set(int hash, Vector3 value) => values[hash] = value;
-    public void Set(int hash, Quaternion value) => values[hash] = value;
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0) => GetLong(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => values.TryGetValue(hash, out var v) && v is int i ? i : defaultValue;
     public long GetLong(int hash, long defaultValue = 0) =>
         values.TryGetValue(hash, out var v) ? v is long l ? l : v is int i ? i : defaultValue : defaultValue;
@@ -114,7 +103,6 @@ public class ZDO
         values.TryGetValue(hash, out var v) ? v is bool b ? b : v is int i ? i != 0 : defaultValue : defaultValue;
     public string GetString(int hash, string defaultValue = "") => values.TryGetValue(hash, out var v) && v is string s ? s : defaultValue;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => values.TryGetValue(hash, out var v) && v is Vector3 p ? p : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => values.TryGetValue(hash, out var v) && v is Quaternion q ? q : defaultValue;
 }
 
 public class ZDOMan : MonoBehaviour
@@ -284,7 +272,6 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_isDedicated;
-    public long GetUID() => ZDOMan.instance != null ? ZDOMan.instance.GetSessionID() : 0L;
     public List<ZNetPeer> GetPeers() => m_peers;
     // A client's one peer is its server; the server has none.
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault();

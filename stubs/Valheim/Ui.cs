@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 public class PlayerProfile
 {
@@ -55,11 +54,9 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             Context = context;
         }
@@ -70,16 +67,10 @@ public class Terminal : MonoBehaviour
     // A command enters itself in Terminal.commands when made.
     public class ConsoleCommand
     {
-        public string Command;
-        public string Description;
-        public bool IsCheat;
         readonly ConsoleEvent action;
 
-        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
+        public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
-            IsCheat = isCheat;
             this.action = action;
             commands[command.ToLowerInvariant()] = this;
         }
@@ -101,24 +92,15 @@ public class Terminal : MonoBehaviour
         Printed?.Invoke(text);
     }
 
-    // Runs the line's command with the words of the line; a cheat needs cheats enabled.
-    public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
+    // Runs the line's command with the words of the line.
+    public void TryRunCommand(string text)
     {
         var args = new ConsoleEventArgs(text.Trim(), this);
         if (args.Length == 0) return;
         if (!commands.TryGetValue(args[0].ToLowerInvariant(), out var command))
         {
-            if (!silentFail) AddString("Unknown command: " + args[0]);
+            AddString("Unknown command: " + args[0]);
             return;
-        }
-        if (command.IsCheat)
-        {
-            if (!skipAllowedCheck && !IsCheatsEnabled())
-            {
-                if (!silentFail) AddString("Cheats are not enabled.");
-                return;
-            }
-            if (Game.instance != null) Game.instance.GetPlayerProfile().m_usedCheats = true;
         }
         try { command.RunAction(args); }
         catch (Exception error) { Debug.LogException(error); }

@@ -150,12 +150,10 @@ public class Heightmap : MonoBehaviour
     [System.Flags]
     public enum Biome
     {
-        None = 0, Meadows = 1, BlackForest = 2, Swamp = 4, Mountain = 8, Plains = 16, Mistlands = 32, AshLands = 64,
-        DeepNorth = 128, Ocean = 256,
+        None = 0, Meadows = 1, BlackForest = 2, Swamp = 4,
     }
 
     static readonly List<Heightmap> s_heightmaps = new();
-    public Biome m_biome = Biome.Meadows;
     // A low-detail map of far terrain.
     public bool IsDistantLod { get; set; }
     // Set while the terrain mesh waits for a rebuild.
@@ -173,8 +171,7 @@ public class EffectArea : MonoBehaviour
     [System.Flags]
     public enum Type
     {
-        None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64,
-        PrivateProperty = 128,
+        None = 0, PlayerBase = 4,
     }
 
     static readonly List<EffectArea> s_allAreas = new();
@@ -196,7 +193,6 @@ public class SpawnSystem : MonoBehaviour
     public class SpawnData
     {
         public string m_name = "";
-        public bool m_enabled = true;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome;
     }

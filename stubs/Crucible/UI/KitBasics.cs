@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.UI;
-using ZalraRia.Cyribex.Crucible.UI;
 
 namespace ZalraRia.Cyribex.Crucible
 {
