@@ -14,6 +14,20 @@ public static class HostWorld
 {
     public const string WorldName = "Hexmoor", Seed = "gYq3tDpM2a", PlayerName = "Astrid";
 
+    /// <summary>A player as the game spawns one, at the world's start point.</summary>
+    public static Player NewPlayer(long id)
+    {
+        var body = new GameObject("Player");
+        body.transform.position = new Vector3(20f, 0f, 12f);
+        body.AddComponent<ZNetView>();
+        body.AddComponent<Rigidbody>();
+        body.AddComponent<CapsuleCollider>();
+        body.AddComponent<ZSyncTransform>();
+        var player = body.AddComponent<Player>();
+        player.SetPlayerID(id, PlayerName);
+        return player;
+    }
+
     public static void Build(string configPath)
     {
         Directory.CreateDirectory(configPath);
@@ -96,19 +110,12 @@ public static class HostWorld
             spawning.m_spawnLists[0].m_spawners.Add(new SpawnSystem.SpawnData { m_name = prefab.name, m_prefab = prefab, m_biome = biome });
 
         // The local player, hurt and tired, with a few items and skills.
-        var body = new GameObject("Player");
-        body.transform.position = new Vector3(20f, 0f, 12f);
-        body.AddComponent<ZNetView>();
-        body.AddComponent<Rigidbody>();
-        body.AddComponent<CapsuleCollider>();
-        body.AddComponent<ZSyncTransform>();
-        var player = body.AddComponent<Player>();
+        var player = NewPlayer(51770114);
         player.m_name = PlayerName;
         player.m_health = 25f;
         player.m_stamina = 60f;
         player.m_maxEitr = 40f;
         player.m_eitr = 15f;
-        player.SetPlayerID(51770114, PlayerName);
         player.Damage(new HitData(15f));
         ItemDrop.ItemData Stack(GameObject prefab, int count, int quality = 1)
         {
@@ -132,7 +139,7 @@ public static class HostWorld
         }
         Player.m_localPlayer = player;
 
-        var here = body.transform.position;
+        var here = player.transform.position;
         Object.Instantiate(boar, here + new Vector3(6f, 0f, 4f), Quaternion.identity);
         Object.Instantiate(greydwarf, here + new Vector3(-9f, 0f, 5f), Quaternion.identity);
         Object.Instantiate(neck, here + new Vector3(3f, 0f, -10f), Quaternion.identity);

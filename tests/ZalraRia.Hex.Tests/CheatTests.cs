@@ -1,3 +1,4 @@
+using HexHost;
 using System;
 using System.Linq;
 using UnityEngine;
@@ -25,14 +26,7 @@ public class CheatTests : HostTest
     // A player as the game spawns one (the same character when local, as after a respawn).
     static Player NewPlayer(bool local, long id = 51770114)
     {
-        var body = new GameObject("Player");
-        body.transform.position = new Vector3(20f, 0f, 12f);
-        body.AddComponent<ZNetView>();
-        body.AddComponent<Rigidbody>();
-        body.AddComponent<CapsuleCollider>();
-        body.AddComponent<ZSyncTransform>();
-        var player = body.AddComponent<Player>();
-        player.SetPlayerID(id, "Astrid");
+        var player = HostWorld.NewPlayer(id);
         var wood = ObjectDB.instance.GetItemPrefab("Wood");
         var item = wood.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_dropPrefab = wood;
