@@ -16,10 +16,8 @@ internal static class HexMap
         Plugin.Ready && Plugin.Active && Plugin.Settings?.Enabled.Value == true && Plugin.Settings.MapTools.Value &&
         HexMovement.Owned(Player.m_localPlayer) && Minimap.instance != null;
 
-    /// <summary>Whether a reset may be offered now; denied holds the text to show when not.</summary>
-    internal static bool PrepareReset(out string denied) => Permitted(out denied);
-
-    private static bool Permitted(out string denied)
+    /// <summary>Whether the map tools may be used now (a reset offered); denied holds the text to show when not.</summary>
+    internal static bool PrepareReset(out string denied)
     {
         denied = !Available ? HexText.Text("map_unavailable")
             : !CyribexMischief.Decide(Plugin.Guid, MischiefCategory.Reveal).Allowed ? HexText.Text("actions_denied") : "";
@@ -32,7 +30,7 @@ internal static class HexMap
         bool reveal = args.Length == 2 && args[1].Equals("reveal", StringComparison.OrdinalIgnoreCase);
         bool reset = args.Length is 2 or 3 && args[1].Equals("reset", StringComparison.OrdinalIgnoreCase);
         if (!reveal && !reset) return HexText.Text("map_help");
-        if (!Permitted(out string denied)) return denied;
+        if (!PrepareReset(out string denied)) return denied;
         if (reset && args.Length == 2) return HexText.Text("map_reset_confirm");
         if (reset && !args[2].Equals("confirm", StringComparison.OrdinalIgnoreCase)) return HexText.Text("map_help");
         if (!CyribexMischief.TryUse(Plugin.Guid, reveal ? "Map.Reveal" : "Map.Reset", MischiefCategory.Reveal,
