@@ -1,12 +1,15 @@
 // Stand-in for Crucible (the maker's framework): the plug-in "com.cyribex.crucible". It owns the services,
-// the session view and the config sections other products edit ("Mischief", "Achievements"), and drives
-// pending operations and the pause-menu entries each frame.
+// the session view and the config sections other products edit ("Mischief", "Achievements"), offers what
+// it knows of the game's peers, and drives pending operations and the pause-menu entries each frame.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
+using ZalraRia.Cyribex.Contracts;
 
 namespace ZalraRia.Cyribex.Crucible;
 
@@ -42,6 +45,19 @@ public sealed class Plugin : BaseUnityPlugin
         Config.Bind("Achievements", "SyncPastStats", false, "Count statistics gathered before achievements were enabled.");
         Config.Bind("Achievements", "ResyncKey", new KeyboardShortcut(KeyCode.None), "Key that synchronises achievements again.");
         IsReady = true;
+        var crucible = Services.Register(new ProductMetadata(Id, "Crucible", new Version(0, 3, 38), null, null, MultiplayerPolicy.ClientSide, "Cyribex"));
+        crucible.AddCapability<Func<long, int>>("cyribex.peers.kind", PeerKindContract.ContractVersion, PeerKind);
+        crucible.AddCapability<Func<int>>("cyribex.peers.vanillacount", VanillaPeersContract.ContractVersion,
+            () => ZNet.instance == null ? 0 : ZNet.instance.GetPeers().Count(peer => peer != null && PeerKind(peer.m_uid) == 1));
+    }
+
+    // 0 unknown, 1 vanilla, 2 modded: no remote handshake is heard here, so a ready peer that announced no
+    // Crucible is vanilla.
+    private static int PeerKind(long uid)
+    {
+        var peer = ZNet.instance == null ? null : ZNet.instance.GetPeers().FirstOrDefault(p => p != null && p.m_uid == uid);
+        if (peer == null || !peer.IsReady()) return 0;
+        return Services.Sessions.Peers.Resolve(uid.ToString(CultureInfo.InvariantCulture), Id, new Version(0, 3)) ? 2 : 1;
     }
 
     private void Update()

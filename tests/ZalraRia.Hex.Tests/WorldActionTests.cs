@@ -258,9 +258,14 @@ public class WorldActionTests : HostTest
         Run("frames 2");
         Assert.True(HexGhost.Honours(Me) && Me.InGhostMode());
 
-        // Under Refuse, a peer population the host cannot read counts as vanilla: its own grant goes too.
+        // Under Refuse, no peer keeps the grant; a ready peer without Crucible (vanilla) takes it after the grace.
         Plugin.Settings.GhostWithVanilla.Value = GhostVanillaPolicy.Refuse;
         Run("frames 2");
+        Assert.True(HexGhost.Honours(Me) && Me.InGhostMode());
+        ZNet.instance.m_peers.Add(new ZNetPeer(null) { m_uid = 7 });
+        Run("frames 200");
+        Assert.True(HexGhost.Honours(Me) && Me.InGhostMode());
+        Run("frames 60");
         Assert.False(HexGhost.Honours(Me) || Me.InGhostMode());
         Plugin.Settings.GhostWithVanilla.Value = GhostVanillaPolicy.Allow;
         Run("frames 2");

@@ -270,10 +270,9 @@ internal static class HexGhost
 				}
 
 				var kind = PeerKindContract.Read(kinds, peer.m_uid);
-				var vanilla = kind == 1;
 				var modded = kind == 2;
 				var hex = modded && capabilities.Resolve(peer.m_uid.ToString(CultureInfo.InvariantCulture), "com.cyribex.hex", PeerProtocol);
-				if (GhostVanillaRule.BlocksForPeer(vanilla, modded, hex))
+				if (GhostVanillaRule.BlocksForPeer(kind == 0, modded, hex))
 				{
 					any = true;
 					return true;
