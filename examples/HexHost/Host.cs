@@ -23,6 +23,7 @@ public sealed class Host : IDisposable
     public const float FrameTime = 0.02f;
     readonly StringBuilder output = new();
     readonly List<BaseUnityPlugin> plugins = new();
+    static UITooltip hovered;
     bool disposed, started;
 
     public bool Quit { get; private set; }
@@ -88,7 +89,10 @@ public sealed class Host : IDisposable
                 Print(Screen());
                 break;
             case "click":
-                Print(words.Length == 2 ? Click(words[1]) : "Usage: click NAME");
+                Print(words.Length >= 2 ? Click(string.Join(" ", words.Skip(1))) : "Usage: click NAME");
+                break;
+            case "hover":
+                Print(words.Length >= 2 ? Hover(string.Join(" ", words.Skip(1))) : "Usage: hover NAME");
                 break;
             case "type":
                 Print(words.Length >= 2 ? Type(words[1], string.Join(" ", words.Skip(2))) : "Usage: type NAME TEXT");
@@ -127,7 +131,10 @@ public sealed class Host : IDisposable
         var control = t.GetComponent<Selectable>();
         if (control != null && control.isActiveAndEnabled)
         {
-            var caption = string.Join(" / ", t.GetComponentsInChildren<TMP_Text>().Where(x => x.isActiveAndEnabled && x.text.Length > 0).Select(x => x.text));
+            // A shown tooltip (hover) is listed below its control, not in its caption.
+            var tooltip = t.Find("Tooltip");
+            var caption = string.Join(" / ", t.GetComponentsInChildren<TMP_Text>()
+                .Where(x => x.isActiveAndEnabled && x.text.Length > 0 && (tooltip == null || !x.transform.IsChildOf(tooltip))).Select(x => x.text));
             var value = control switch
             {
                 Toggle toggle => (toggle.isOn ? "on" : "off") + (caption.Length > 0 ? " \"" + caption + "\"" : ""),
@@ -136,6 +143,7 @@ public sealed class Host : IDisposable
                 _ => "\"" + caption + "\"",
             };
             lines.Add("[" + control.GetType().Name + "] " + Path(t) + " " + value.Replace("\n", " | ") + (control.IsInteractable() ? "" : " (disabled)"));
+            if (tooltip != null) Walk(tooltip, lines);
             return;
         }
         var text = t.GetComponent<TMP_Text>();
@@ -146,14 +154,15 @@ public sealed class Host : IDisposable
 
     static string Path(Transform t) => t.parent == null ? t.name : Path(t.parent) + "/" + t.name;
 
-    // The one active control of the kind whose path ends with name (at a '/' or ':'), else an error text.
-    static T Find<T>(string name, Func<T, bool> kind, out string error) where T : Selectable
+    // The one active control of the kind whose path ends with name (at a '/' or ':'), else an error text; a
+    // disabled one only where disabled is allowed.
+    static T Find<T>(string name, Func<T, bool> kind, out string error, bool disabled = false) where T : Selectable
     {
         var found = Object.FindObjectsOfType<T>().Where(c => kind(c) && c.isActiveAndEnabled && Path(c.transform) is var path &&
             path.EndsWith(name, StringComparison.Ordinal) && (path.Length == name.Length || path[^(name.Length + 1)] is '/' or ':')).ToArray();
         error = found.Length == 0 ? "No active " + (typeof(T) == typeof(Selectable) ? "button or toggle" : "input field") + " ends with \"" + name + "\"."
             : found.Length > 1 ? "Several match \"" + name + "\": " + string.Join(", ", found.Select(c => Path(c.transform)))
-            : !found[0].IsInteractable() ? Path(found[0].transform) + " is disabled." : null;
+            : !disabled && !found[0].IsInteractable() ? Path(found[0].transform) + " is disabled." : null;
         return error == null ? found[0] : null;
     }
 
@@ -164,6 +173,17 @@ public sealed class Host : IDisposable
         var path = Path(control.transform);
         ((IPointerClickHandler)control).OnPointerClick(new PointerEventData(EventSystem.current));
         return "Clicked " + path + ".";
+    }
+
+    // The pointer enters the control (and leaves the one hovered before): its tooltip shows, even when disabled.
+    static string Hover(string name)
+    {
+        var control = Find<Selectable>(name, c => c.GetComponent<UITooltip>() != null, out var error, disabled: true);
+        if (control == null) return error;
+        if (hovered != null) hovered.HideTooltip();
+        hovered = control.GetComponent<UITooltip>();
+        hovered.OnHoverStart(control.gameObject);
+        return "Hovering " + Path(control.transform) + ".";
     }
 
     static string Type(string name, string text)

@@ -5,8 +5,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HexHost;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 using Xunit;
 using ZalraRia.Hex;
 using ZalraRia.Hex.Runtime;
@@ -23,11 +21,6 @@ public class WindowTests : HostTest
         (Plugin.Settings.ActionHotkeys.TryGetValue(key, out var action) ? action : Plugin.Settings.Hotkey(key)).Value = new KeyboardShortcut(code);
 
     static int TameBoars() => Character.GetAllCharacters().Count(c => c.name.StartsWith("Boar") && c.IsTamed());
-
-    // A dialog choice named with spaces (the host's `click` takes one word): clicked as `click` does.
-    static void Choose(string name) =>
-        Object.FindObjectsOfType<Button>().Single(b => b.name == name && b.isActiveAndEnabled)
-            .OnPointerClick(new PointerEventData(EventSystem.current));
 
     // The window keeps its tab and catalog kind between worlds: pick the kind wanted.
     void Kind(string kind)
@@ -123,12 +116,15 @@ public class WindowTests : HostTest
 
         Run("type CatalogSearch");
         Kind("Creatures");
-        Run("click CatalogCategory");
-        Choose("Meadows (Meadows)");
-        screen = Run("frames 1", "screen");
+        Run("click CatalogCategory", "click Meadows (Meadows)");
+        screen = Run("hover Tile0", "screen");
         Assert.Contains("Tile0 \"Boar\"", screen);
         Assert.Contains("Tile1 \"Neck\"", screen);
         Assert.DoesNotContain("Greydwarf", screen);
+        // The tile's tooltip shows the catalog name and details as literal text.
+        Assert.Contains("Tile0/Tooltip/Topic: Boar\n", screen);
+        Assert.Contains("Tile0/Tooltip/Text: Boar | Meadows |", screen);
+        Assert.False(Object.FindObjectsOfType<TMPro.TMP_Text>().Single(t => t.name == "Topic").richText);
 
         var tame = TameBoars();
         Run("click Tile0", "type Amount/Field 2", "click Mode", "click Spawn", "frames 2");

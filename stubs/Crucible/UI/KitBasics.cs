@@ -116,22 +116,16 @@ namespace ZalraRia.Cyribex.Crucible.UI
         }
     }
 
-    /// <summary>The title and text a control shows on hover.</summary>
-    public sealed class KitTooltipText : MonoBehaviour
-    {
-        public string Title = "";
-        public string Text = "";
-    }
-
+    /// <summary>The title and text a control shows on hover, kept on the game's UITooltip of the control.</summary>
     public static class KitTooltip
     {
         public static void Set(GameObject target, string title, string text)
         {
             if (target == null) return;
-            KitTooltipText tip = target.GetComponent<KitTooltipText>();
-            if (tip == null) tip = target.AddComponent<KitTooltipText>();
-            tip.Title = title ?? "";
-            tip.Text = text ?? "";
+            UITooltip tip = target.GetComponent<UITooltip>();
+            if (tip == null) tip = target.AddComponent<UITooltip>();
+            tip.m_topic = title ?? "";
+            tip.m_text = text ?? "";
         }
     }
 
