@@ -26,17 +26,17 @@ public readonly struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     public KeyCode MainKey { get; }
     public IEnumerable<KeyCode> Modifiers => modifiers ?? Array.Empty<KeyCode>();
 
-    // Modifiers, then the main key, joined by " + "; "None" when no key is set.
-    public string Serialize() => MainKey == KeyCode.None ? "None" : string.Join(" + ", Modifiers.Append(MainKey));
+    // The main key, then the modifiers, joined by " + "; "None" when no key is set.
+    public string Serialize() => MainKey == KeyCode.None ? "None" : string.Join(" + ", Modifiers.Prepend(MainKey));
 
-    // The last key named is the main key. Unknown key names throw FormatException.
+    // The first key named is the main key. Unknown key names throw FormatException.
     public static KeyboardShortcut Deserialize(string str)
     {
         var parts = (str ?? "").Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (parts.Length == 0) return Empty;
         var keys = parts.Select(part => Enum.TryParse(part, true, out KeyCode key) && Enum.IsDefined(key) && !char.IsDigit(part[0])
             ? key : throw new FormatException("Unknown key '" + part + "' in shortcut '" + str + "'")).ToArray();
-        return new KeyboardShortcut(keys[^1], keys[..^1]);
+        return new KeyboardShortcut(keys[0], keys[1..]);
     }
 
     // The order of the modifiers does not matter.

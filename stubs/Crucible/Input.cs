@@ -59,7 +59,7 @@ public static class CyribexInput
     };
 }
 
-/// <summary>A main key with a set of modifiers, parsed from "Modifier + ... + Main" (the .cfg form of a KeyboardShortcut).</summary>
+/// <summary>A main key with a set of modifiers, parsed from "Main + Modifier + ..." (the .cfg form of a KeyboardShortcut).</summary>
 public readonly struct HotkeyChord : IEquatable<HotkeyChord>
 {
     private readonly KeyCode[] modifiers;
@@ -84,7 +84,7 @@ public readonly struct HotkeyChord : IEquatable<HotkeyChord>
             if (!Enum.TryParse(part, true, out KeyCode key) || !Enum.IsDefined(typeof(KeyCode), key) || !char.IsLetter(part[0])) return default;
             keys.Add(key);
         }
-        return keys.Count == 0 ? default : new HotkeyChord(keys[^1], keys.Take(keys.Count - 1));
+        return keys.Count == 0 ? default : new HotkeyChord(keys[0], keys.Skip(1));
     }
 
     public bool Equals(HotkeyChord other) => Main == other.Main && Modifiers.SequenceEqual(other.Modifiers);
@@ -92,7 +92,7 @@ public readonly struct HotkeyChord : IEquatable<HotkeyChord>
     public override int GetHashCode() => Modifiers.Aggregate((int)Main, (hash, key) => hash * 31 + (int)key);
     public static bool operator ==(HotkeyChord left, HotkeyChord right) => left.Equals(right);
     public static bool operator !=(HotkeyChord left, HotkeyChord right) => !left.Equals(right);
-    public override string ToString() => IsNone ? "None" : string.Join(" + ", Modifiers.Append(Main));
+    public override string ToString() => IsNone ? "None" : string.Join(" + ", Modifiers.Prepend(Main));
 }
 
 public static class CyribexHeadless

@@ -163,12 +163,12 @@ public class DataTests : HostTest
     [Fact]
     public void ImportsTheAdminToolsKeysAndCheatsPresetWithBackups()
     {
-        Write("com.icecub.valheimadmintool.cfg", "[General]\nToggle menu = F8\n\n[Hotkeys]\nGodMode = LeftControl + G\nQuickHeal = H\nNoBuildCost = B\nFlyMode = \n");
+        Write("com.icecub.valheimadmintool.cfg", "[General]\nToggle menu = F8\n\n[Hotkeys]\nGodMode = G + LeftControl\nQuickHeal = H\nNoBuildCost = B\nFlyMode = \n");
         Write("com.icecub.valheimadmintool.cheats.cfg", "[Cheats]\nGodMode = true\nrun_speed = 150\n");
         Run("hex preset save Mine");
         var config = File.ReadAllText(HexCfg);
         var preview = Run("import vat");
-        Assert.Contains("source.Hotkeys.GodMode → Hotkeys.god_mode = LeftControl + G", preview);
+        Assert.Contains("source.Hotkeys.GodMode → Hotkeys.god_mode = G + LeftControl", preview);
         Assert.Contains("Hotkeys.NoBuildCost belongs to Timber.", preview);
         Assert.Contains("Hotkeys.FlyMode has no key; skipped.", preview);
         Assert.Equal(new KeyboardShortcut(KeyCode.F7), Plugin.Settings.MenuKey.Value);
@@ -179,6 +179,7 @@ public class DataTests : HostTest
         Assert.Equal(KeyboardShortcut.Empty, Plugin.Settings.Hotkey("fly").Value);
         Assert.Equal(config, File.ReadAllText(HexCfg + ".bak"));
         Assert.Contains("MenuKey = F8", File.ReadAllText(HexCfg));
+        Assert.Contains("god_mode = G + LeftControl", File.ReadAllText(HexCfg));
 
         var presets = File.ReadAllText(Presets);
         Assert.Contains("Imported as preset \"Imported VAT\".", Run("import vat-preset"));
@@ -225,6 +226,13 @@ public class DataTests : HostTest
         Plugin.Settings.MenuKey.Value = new KeyboardShortcut(KeyCode.F6);
         Assert.Contains("Import refused: The source or target changed since the preview.", Run("import vat apply"));
         Assert.Equal(new KeyboardShortcut(KeyCode.F6), Plugin.Settings.MenuKey.Value);
+        Assert.False(File.Exists(HexCfg + ".bak"));
+
+        // A chord Hex already uses is a clash: noted in the preview, refused at apply.
+        Plugin.Settings.Hotkey("fly").Value = new KeyboardShortcut(KeyCode.G, KeyCode.LeftControl);
+        Write("com.icecub.valheimadmintool.cfg", "[Hotkeys]\nGodMode = G + LeftControl\n");
+        Assert.Contains("Key clash: Hotkeys.god_mode / Hotkeys.fly", Run("import vat"));
+        Assert.Contains("Refused: a key would clash.", Run("import vat apply"));
         Assert.False(File.Exists(HexCfg + ".bak"));
 
         Write("com.icecub.valheimadmintool.cheats.cfg", "[Cheats]\nGodMode = true\n");
