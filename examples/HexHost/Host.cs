@@ -23,7 +23,7 @@ public sealed class Host : IDisposable
     public const float FrameTime = 0.02f;
     readonly StringBuilder output = new();
     readonly List<BaseUnityPlugin> plugins = new();
-    static UITooltip hovered;
+    UITooltip hovered;
     bool disposed, started;
 
     public bool Quit { get; private set; }
@@ -176,7 +176,7 @@ public sealed class Host : IDisposable
     }
 
     // The pointer enters the control (and leaves the one hovered before): its tooltip shows, even when disabled.
-    static string Hover(string name)
+    string Hover(string name)
     {
         var control = Find<Selectable>(name, c => c.GetComponent<UITooltip>() != null, out var error, disabled: true);
         if (control == null) return error;

@@ -3,7 +3,6 @@
 // it knows of the game's peers, and drives pending operations and the pause-menu entries each frame.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
@@ -48,17 +47,15 @@ public sealed class Plugin : BaseUnityPlugin
         var crucible = Services.Register(new ProductMetadata(Id, "Crucible", new Version(0, 3, 38), null, null, MultiplayerPolicy.ClientSide, "Cyribex"));
         crucible.AddCapability<Func<long, int>>("cyribex.peers.kind", PeerKindContract.ContractVersion, PeerKind);
         crucible.AddCapability<Func<int>>("cyribex.peers.vanillacount", VanillaPeersContract.ContractVersion,
-            () => ZNet.instance == null ? 0 : ZNet.instance.GetPeers().Count(peer => peer != null && PeerKind(peer.m_uid) == 1));
+            () => ZNet.instance == null ? 0 : ZNet.instance.GetPeers().Count(peer => Kind(peer) == 1));
     }
 
-    // 0 unknown, 1 vanilla, 2 modded: no remote handshake is heard here, so a ready peer that announced no
-    // Crucible is vanilla.
-    private static int PeerKind(long uid)
-    {
-        var peer = ZNet.instance == null ? null : ZNet.instance.GetPeers().FirstOrDefault(p => p != null && p.m_uid == uid);
-        if (peer == null || !peer.IsReady()) return 0;
-        return Services.Sessions.Peers.Resolve(uid.ToString(CultureInfo.InvariantCulture), Id, new Version(0, 3)) ? 2 : 1;
-    }
+    private static int PeerKind(long uid) =>
+        Kind(ZNet.instance == null ? null : ZNet.instance.GetPeers().FirstOrDefault(peer => peer != null && peer.m_uid == uid));
+
+    // 0 unknown, 1 vanilla, 2 modded: no remote handshake is heard here, so only this process has announced
+    // Crucible, and any other ready peer is vanilla.
+    private static int Kind(ZNetPeer peer) => peer == null || !peer.IsReady() ? 0 : SessionReader.IsLocalPeer(peer.m_uid) ? 2 : 1;
 
     private void Update()
     {
