@@ -127,6 +127,7 @@ internal static partial class HexWindow
                 // Run once now, so the toggle's state and usability are right before the first
                 // Tick.
                 updates[rect]();
+                Focus(rect, "spawn_protection");
             }, Unbind));
     }
 

@@ -85,10 +85,9 @@ public class WorldActionTests : HostTest
         Assert.Contains("The radius must be 5 to 1000.", Act("hex debug kill confirm 4"));
         Assert.Contains("Usage: hex debug", Act("hex debug kill confirm far"));
         Assert.Contains("Usage: hex debug", Act("hex debug jump"));
-        // A denied policy is the host's to apply: the request goes, the host refuses.
         Run("hex policy Combat Denied");
-        Assert.Contains("The host refused.", Act("hex debug kill confirm 30"));
-        Assert.Contains("The host refused.", Act("hex debug event confirm"));
+        Assert.Contains("Not allowed.", Act("hex debug kill confirm 30"));
+        Assert.Contains("Not allowed.", Act("hex debug event confirm"));
         Run("hex policy Combat Allowed");
         Assert.All(alive, c => Assert.False(c.IsDead()));
         Assert.NotNull(RandEventSystem.instance.GetCurrentRandomEvent());
@@ -150,6 +149,9 @@ public class WorldActionTests : HostTest
         Run("hex policy Spawning Denied");
         Assert.Contains("Spawning is off or not allowed.", Run("hex spawn item Wood 1 1 drop"));
         Run("hex policy Spawning Allowed");
+        Run("hex policy Item Denied");
+        Assert.Contains("Spawning is off or not allowed.", Run("hex spawn item Wood 1 1 drop"));
+        Run("hex policy Item Allowed");
         Plugin.Settings.Spawning.Value = false;
         Assert.Contains("Spawning is off or not allowed.", Run("hex spawn item Wood 1 1 drop"));
         Run("frames 2");

@@ -76,7 +76,7 @@ internal static class HexDebug {
       return false;
     }
     if (!CyribexMischief.Decide("com.cyribex.hex", MischiefCategory.Combat).Allowed) {
-      return true;
+      return false;
     }
     return CyribexMischief.TryUse("com.cyribex.hex", Id(action), Category(action), HexText.Text("debug_" + action));
   }

@@ -37,7 +37,7 @@ internal static class HexSpawn {
         if (!confirmed && value.Amount > Plugin.Settings.ConfirmSpawnAbove.Value) return HexText.Format("spawn_confirm", value.Amount);
         ZalraRia.Cyribex.Crucible.MischiefDecision mischief = CyribexMischief.Decide("com.cyribex.hex",
             MischiefCategory.Item);
-        if (mischief.Allowed && !CyribexMischief.TryUse("com.cyribex.hex", "Spawn.Create",
+        if (!mischief.Allowed || !CyribexMischief.TryUse("com.cyribex.hex", "Spawn.Create",
                 MischiefCategory.Item, HexText.Text("label_spawning"))) return HexText.Text("spawn_denied");
         Reset();
         request = value; actor = Player.m_localPlayer; net = ZNet.instance; generation = ZalraRia.Cyribex.Crucible.Plugin.Session.Generation;
