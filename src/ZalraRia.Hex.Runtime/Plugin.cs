@@ -249,19 +249,19 @@ namespace ZalraRia.Hex.Runtime.Native
             if (args[0].Equals("debug", StringComparison.OrdinalIgnoreCase))
             {
                 // Any two-argument "debug <mode>" runs without confirmation and with zero
-                // experience.
+                // radius.
                 if (args.Length == 2) return HexDebug.Execute(args[1].ToLowerInvariant(), false, 0f);
                 var mode = args.Length >= 2 ? args[1].ToLowerInvariant() : "";
                 if (args.Length == 3 && mode == "event" &&
                     args[2].Equals("confirm", StringComparison.OrdinalIgnoreCase))
                     return HexDebug.Execute("event", true, 0f);
-                // Experience is parsed with the invariant culture, so "1.5" works in every locale.
+                // The radius is parsed with the invariant culture, so "1.5" works in every locale.
                 if (args.Length == 4 &&
                     args[2].Equals("confirm", StringComparison.OrdinalIgnoreCase) &&
                     (mode == "kill" || mode == "drops" || mode == "tame") &&
                     float.TryParse(args[3], NumberStyles.Float,
-                        CultureInfo.InvariantCulture, out var experience))
-                    return HexDebug.Execute(mode, true, experience);
+                        CultureInfo.InvariantCulture, out var radius))
+                    return HexDebug.Execute(mode, true, radius);
                 return HexText.Text("debug_help");
             }
             if (args[0].Equals("spawn", StringComparison.OrdinalIgnoreCase)) return HexSpawn.Execute(args);

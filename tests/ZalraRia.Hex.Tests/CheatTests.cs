@@ -8,7 +8,7 @@ using ZalraRia.Hex.Runtime;
 using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 using Object = UnityEngine.Object;
 
-// Job 15: the cheat settings in play. Each setting is switched on as in the .cfg (its ConfigEntry), then the
+// The cheat settings in play. Each setting is switched on as in the .cfg (its ConfigEntry), then the
 // frames run and the game acts; each is checked on the game state, and again once it is off.
 public class CheatTests : HostTest
 {
