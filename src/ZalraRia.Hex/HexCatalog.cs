@@ -43,8 +43,6 @@ namespace ZalraRia.Hex
     }
     public static class HexCatalog
     {
-        public static IReadOnlyList<string> AgreedUnits { get; } = new[] { "A1", "A2", "A3", "A4", "A5", "A6", "A7", "A8",
-            "B1", "B2", "B3", "C1", "C2", "C3", "C4", "D1", "E1", "E2", "F1", "F2", "F3", "G1", "G2", "G3", "G4", "G5" };
         /// <summary>
         /// PresetKey accepts a name that matches one of these exactly, so renaming an entry stops
         /// old presets from importing it.

@@ -64,7 +64,7 @@ namespace ZalraRia.Hex
                 }
             }
             if (source == "as" && sectionKey.StartsWith("General.", StringComparison.Ordinal) &&
-                AchievementKeys.TryGetValue(sectionKey.Substring(8), out string key2)) return "preference:" + key2;
+                AchievementKeys.TryGetValue(sectionKey.Substring(8), out string preference)) return "preference:" + preference;
             // Only these two keys are passed on, with the "General." prefix replaced by
             // "Achievements.".
             if (source == "as-guard" && (sectionKey == "General.SyncPastStats" || sectionKey == "General.ResyncKey"))

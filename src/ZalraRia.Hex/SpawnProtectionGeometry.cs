@@ -91,9 +91,9 @@ namespace ZalraRia.Hex
             if (Math.Abs(area) <= Epsilon) throw new ArgumentOutOfRangeException("c");
             // Barycentric weights: heightA is weighted by the area opposite a (Side of point, b,
             // c) over the whole area, and likewise for b. The third weight is the remainder.
-            double weightB = Side(point, b, c) / area;
-            double weightC = Side(point, c, a) / area;
-            return weightB * heightA + weightC * heightB + (1 - weightB - weightC) * heightC;
+            double weightA = Side(point, b, c) / area;
+            double weightB = Side(point, c, a) / area;
+            return weightA * heightA + weightB * heightB + (1 - weightA - weightB) * heightC;
         }
 
         private static IReadOnlyList<Region> Partition(List<Point> cell, IReadOnlyList<Circle> circles,
