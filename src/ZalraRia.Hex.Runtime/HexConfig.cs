@@ -43,7 +43,7 @@ public sealed class HexConfig
         SkillEditor = config.Bind("General", "SkillEditor", true, "Allow setting skill levels.");
         RestorePresetOnJoin = config.Bind("General", "RestorePresetOnJoin", false, "Apply the selected preset once per character on joining.");
         ConfirmSpawnAbove = config.Bind("General", "ConfirmSpawnAbove", 50, new ConfigDescription(
-            "Spawn amounts above this need confirming.", new AcceptableValueRange<int>(1, 9999)));
+            "Spawn amounts above this need confirming.", new AcceptableValueRange<int>(1, HexSpawnData.MaxAmount)));
         GhostWithVanilla = config.Bind("General", "GhostWithVanilla", GhostVanillaRule.Default,
             "Whether ghost mode is allowed while vanilla players are connected.");
         MenuKey = config.Bind("General", "MenuKey", new KeyboardShortcut(KeyCode.F7), "Opens and closes the Hex window.");

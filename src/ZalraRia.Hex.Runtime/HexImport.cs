@@ -30,7 +30,7 @@ internal sealed class HexImport : IDisposable
         this.config = config;
         // A source is offered only while not disposed, its file exists and the UI is allowed.
         // Apply refuses outright when no backup is requested.
-        try { foreach (var id in kinds) { var kind = id; registrations.Add(CyribexConversion.Register(new ConversionRegistration("hex." + kind, "com.cyribex.hex", kind.StartsWith("vat", StringComparison.Ordinal) ? "com.icecub.valheimadmintool" : "liveriadevs.valheim.achievementsync", kind.StartsWith("vat", StringComparison.Ordinal) ? "Valheim_Admin_Tool" : "AchievementSync" + (kind == "as-guard" ? " (Crucible guard)" : " (Hex preferences)"), () => !disposed && File.Exists(SourcePath(kind)) && CyribexHeadless.AllowsUi, () => Preview(kind), (value, resolutions, backup) => { if (!backup) throw new InvalidOperationException(HexText.Text("import_backup_required")); return Apply(value as PreviewDocument ?? throw new ArgumentException("Wrong Hex import preview."), resolutions); }))); } }
+        try { foreach (var kind in kinds) { registrations.Add(CyribexConversion.Register(new ConversionRegistration("hex." + kind, "com.cyribex.hex", kind.StartsWith("vat", StringComparison.Ordinal) ? "com.icecub.valheimadmintool" : "liveriadevs.valheim.achievementsync", kind.StartsWith("vat", StringComparison.Ordinal) ? "Valheim_Admin_Tool" : "AchievementSync" + (kind == "as-guard" ? " (Crucible guard)" : " (Hex preferences)"), () => !disposed && File.Exists(SourcePath(kind)) && CyribexHeadless.AllowsUi, () => Preview(kind), (value, resolutions, backup) => { if (!backup) throw new InvalidOperationException(HexText.Text("import_backup_required")); return Apply(value as PreviewDocument ?? throw new ArgumentException("Wrong Hex import preview."), resolutions); }))); } }
         catch { Dispose(); throw; }
     }
     /// <summary>
@@ -91,7 +91,7 @@ internal sealed class HexImport : IDisposable
             var key = row.Key.Substring(7); var target = id == "vat-preset" ? HexSourceImport.PresetKey(key) : HexSourceImport.Target(id, key);
             // Unmapped keys become notes, not errors. The owning add-on is named when one is
             // known.
-            if (target is null) { var owned = HexSourceImport.Referral(key); notes.Add(owned == null ? HexText.Format("import_unknown", key) : HexText.Format("import_owner", key, owned)); continue; }
+            if (target is null) { var referral = HexSourceImport.Referral(key); notes.Add(referral == null ? HexText.Format("import_unknown", key) : HexText.Format("import_owner", key, referral)); continue; }
             var entry = id == "vat-preset" ? Plugin.Settings.PreferenceEntries()[target] : MappedEntry(id, target);
             // A blank shortcut is skipped, so an existing binding is never cleared.
             if (entry.SettingType == typeof(KeyboardShortcut) && string.IsNullOrWhiteSpace(row.Value)) { notes.Add(HexText.Format("import_unassigned", key)); continue; }
@@ -109,9 +109,9 @@ internal sealed class HexImport : IDisposable
     }
     private void Admission(PreviewDocument preview)
     {
-        Check(); if (!ReferenceEquals(preview.Owner, this)) throw new ArgumentException("Preview belongs to another Hex import."); Read(SourcePath(preview.Id), out var source);
+        Check(); if (!ReferenceEquals(preview.Owner, this)) throw new ArgumentException("Preview belongs to another Hex import."); Read(SourcePath(preview.Id), out var sourceHash);
         // Any edit to the source or target, or a new session generation, makes the preview stale.
-        if (source != preview.SourceSha256 || preview.TargetSha256 != TargetHash(preview.Id) || preview.Generation != ZalraRia.Cyribex.Crucible.Plugin.Session.Generation) throw new InvalidOperationException(HexText.Text("import_stale"));
+        if (sourceHash != preview.SourceSha256 || preview.TargetSha256 != TargetHash(preview.Id) || preview.Generation != ZalraRia.Cyribex.Crucible.Plugin.Session.Generation) throw new InvalidOperationException(HexText.Text("import_stale"));
         // Errors include the plan's own errors, which the PreviewDocument constructor merges in.
         if (preview.Errors.Count != 0) throw new InvalidOperationException(HexText.Text("import_invalid"));
         // Presets skip the per-entry metadata checks.
@@ -205,8 +205,8 @@ internal sealed class HexImport : IDisposable
 
     internal sealed class PreviewDocument
     {
-        internal PreviewDocument(HexImport owner, string id, ConfigConverter converter, ConversionPreview plan, IReadOnlyList<string> notes, IReadOnlyList<string> errors, string source, string target, long generation)
-        { Owner = owner; Id = id; Converter = converter; Plan = plan; Notes = notes; Errors = errors.Concat(plan.Errors).ToArray(); SourceSha256 = source; TargetSha256 = target; Generation = generation; }
+        internal PreviewDocument(HexImport owner, string id, ConfigConverter converter, ConversionPreview plan, IReadOnlyList<string> notes, IReadOnlyList<string> errors, string sourceSha256, string targetSha256, long generation)
+        { Owner = owner; Id = id; Converter = converter; Plan = plan; Notes = notes; Errors = errors.Concat(plan.Errors).ToArray(); SourceSha256 = sourceSha256; TargetSha256 = targetSha256; Generation = generation; }
         internal HexImport Owner { get; }
         internal string Id { get; }
         internal ConfigConverter Converter { get; }

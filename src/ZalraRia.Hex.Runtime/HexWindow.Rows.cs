@@ -164,7 +164,7 @@ internal static partial class HexWindow
     static void SpawnEditor(HexSpawnCatalog.Entry entry)
     {
         if (window == null || UI.KitAlmanacDialog.Active != null) return;
-        bool creature = entry.Kind == HexSpawnKind.Creature, flag = false;
+        bool creature = entry.Kind == HexSpawnKind.Creature, modeOn = false;
         int level = 1, amount = 1;
         UI.KitAlmanacDialog dialog = UI.KitAlmanacDialog.Create(window, entry.Name, new(560f, 300f));
         if (dialog == null) return;
@@ -176,7 +176,7 @@ internal static partial class HexWindow
         UI.KitAlmanacDialog.Label(dialog.Panel, "AmountLabel", Ui("amount"), new(20f, -140f), new(160f, 34f), 16f);
         UI.KitAlmanacNumber amounts = UI.KitAlmanacNumber.Create(dialog.Panel, "Amount", 1, 1, HexSpawnData.MaxAmount,
             value => amount = value, new(190f, -140f), new(350f, 34f));
-        UI.KitToggle mode = UI.KitToggle.Create(dialog.Panel, "Mode", false, value => flag = value,
+        UI.KitToggle mode = UI.KitToggle.Create(dialog.Panel, "Mode", false, value => modeOn = value,
             new(190f, -190f), new(350f, 32f), Ui(creature ? "tame" : "inventory"), Ui(creature ? "wild" : "drop"));
         mode.Tooltip(Ui("spawn"), HexText.Text(creature ? "help_spawn_tame" : "help_spawn_inventory"));
         if (creature && !entry.Tameable) mode.SetUsable(false, HexText.Text("spawn_not_tameable"));
@@ -187,7 +187,7 @@ internal static partial class HexWindow
         NumberHelp(amounts, Ui("amount"), HexText.Text("help_spawn_amount"));
         Button spawn = UI.KitButton.Create(dialog.Panel, "Spawn", Ui("spawn"), () =>
         {
-            HexSpawnRequest request = new(entry.Kind, entry.Identity, amount, level, creature && flag, !creature && flag);
+            HexSpawnRequest request = new(entry.Kind, entry.Identity, amount, level, creature && modeOn, !creature && modeOn);
             dialog.Dispose();
             if (amount <= Plugin.Settings.ConfirmSpawnAbove.Value) { Result(HexSpawn.Request(request)); return; }
             UI.KitAlmanacTextEditor.Confirm(window, Ui("spawn"), HexText.Format("spawn_confirm_body", amount, entry.Name),

@@ -476,7 +476,7 @@ internal static partial class HexWindow
         {
             nextSkills = Time.unscaledTime + 1f;
             string shape = CyribexSkills.Registry.Revision + ":" + string.Join(",",
-                ((Character)Player.m_localPlayer).GetSkills().m_skills
+                Player.m_localPlayer.GetSkills().m_skills
                     .Where(definition => definition != null).Select(definition => (int)definition.m_skill));
             if (shape != skillShape) { skillShape = shape; dirty = true; }
         }
@@ -578,9 +578,8 @@ internal static partial class HexWindow
         if (list == null) return;
         UI.KitAlmanacDialog.Place(list.Root, new(200f, -60f), new(750f, 550f));
         List<KitVirtualRow> rows = new();
-        foreach (string preferenceKey in HexMenu.Preferences[tab])
+        foreach (string preference in HexMenu.Preferences[tab])
         {
-            string preference = preferenceKey;
             BepInEx.Configuration.ConfigEntryBase entry = Plugin.Settings.PreferenceEntries()[preference];
             // Preference rows get a height by kind. The time row is 170 because its preset buttons
             // sit at -128 and are 34 tall, ending at 162.
@@ -622,8 +621,8 @@ internal static partial class HexWindow
         }
         if (tab == "skills")
         {
-            if (HexSkills.Catalog(out IReadOnlyList<HexSkills.Row> catalog, out string unavailable))
-                foreach (HexSkills.Row row in catalog)
+            if (HexSkills.Catalog(out IReadOnlyList<HexSkills.Row> skills, out string unavailable))
+                foreach (HexSkills.Row row in skills)
                     rows.Add(new("skill:" + (int)row.Type, 100f, rect => BindSkill(rect, row), Unbind));
             else Result(unavailable);
         }
@@ -832,9 +831,8 @@ internal static partial class HexWindow
             dirty = true;
             return result;
         });
-        foreach (string presetName in HexPresets.Names)
+        foreach (string name in HexPresets.Names)
         {
-            string name = presetName;
             rows.Add(new("preset:" + name, 48f, rect =>
             {
                 cleanup[rect] = new();
