@@ -104,7 +104,7 @@ namespace ZalraRia.Hex.Runtime
                 Native.HexSkills.Initialize();
                 Native.HexParty.Initialize(Logger);
                 Native.HexSize.Initialize();
-                Logger.LogInfo("Hex source candidate loaded; menu and native spawning implemented; runtime qualification remains pending.");
+                Logger.LogInfo("Hex loaded.");
             }
             catch (Exception error)
             {
@@ -338,12 +338,12 @@ namespace ZalraRia.Hex.Runtime.Native
                 // Matching ignores case, but the stored spelling is what gets hashed.
                 // GetStableHashCode is case-sensitive, so "gd_king" still resolves if the list
                 // holds "GD_King".
-                var identifier2 = powers.FirstOrDefault(
+                var power = powers.FirstOrDefault(
                     name => name.Equals(args[1], StringComparison.OrdinalIgnoreCase));
-                if (identifier2 == null || ObjectDB.instance == null)
+                if (power == null || ObjectDB.instance == null)
                         return HexText.Text("actions_power_unknown");
                 var effect = ObjectDB.instance.GetStatusEffect(
-                    identifier2.GetStableHashCode());
+                    power.GetStableHashCode());
                 // A null from AddStatusEffect still counts as success when the power is already
                 // active.
                 if (effect == null || (local.GetSEMan().AddStatusEffect(

@@ -109,13 +109,13 @@ internal static class HexDebug {
       return HexText.Text("actions_denied");
     }
 
-    var net = ZNet.instance;
-    if (net == null) {
+    var current = ZNet.instance;
+    if (current == null) {
       return HexText.Text("debug_unavailable");
     }
     // State captured for another player, network instance or session is released before acting.
     if (actor != null &&
-        (actor != Player.m_localPlayer || HexDebug.net != net ||
+        (actor != Player.m_localPlayer || net != current ||
          generation != Cyribex.Crucible.Plugin.Session.Generation)) {
       Reset();
     }
@@ -148,7 +148,7 @@ internal static class HexDebug {
         action == "drops" ? HexOwnerAction.Drops : HexOwnerAction.Tame, radius);
     }
     // Build is only toggled on the server; clients get the owner message.
-    if (!net.IsServer()) {
+    if (!current.IsServer()) {
       return action switch {
         "build" => HexText.Text("debug_timbers_owner"),
         _ => HexText.Text("debug_help"),

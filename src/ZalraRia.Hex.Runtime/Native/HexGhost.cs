@@ -261,7 +261,7 @@ internal static class HexGhost
 		// and presence always counts as read.
 		if (net != null && net.IsServer() && kinds != null)
 		{
-			var capabilities = CyribexPlugin.Services.Sessions.Peers;
+			var peers = CyribexPlugin.Services.Sessions.Peers;
 			foreach (var peer in net.GetPeers())
 			{
 				if (peer == null || !peer.IsReady())
@@ -271,7 +271,7 @@ internal static class HexGhost
 
 				var kind = PeerKindContract.Read(kinds, peer.m_uid);
 				var modded = kind == 2;
-				var hex = modded && capabilities.Resolve(peer.m_uid.ToString(CultureInfo.InvariantCulture), "com.cyribex.hex", PeerProtocol);
+				var hex = modded && peers.Resolve(peer.m_uid.ToString(CultureInfo.InvariantCulture), "com.cyribex.hex", PeerProtocol);
 				if (GhostVanillaRule.BlocksForPeer(kind == 0, modded, hex))
 				{
 					any = true;
@@ -587,8 +587,8 @@ internal static class HexGhost
 
 	private static GhostKey Key(Player? player)
 	{
-		var view = player?.m_nview;
-		return view != null && view.IsValid() ? Key(view.GetZDO().m_uid) : default;
+		var nview = player?.m_nview;
+		return nview != null && nview.IsValid() ? Key(nview.GetZDO().m_uid) : default;
 	}
 
 	/// <summary>

@@ -113,7 +113,7 @@ namespace ZalraRia.Hex.Runtime.Native
             // The import always uses this fixed name, so an existing one must be cleared first
             // instead of being overwritten.
             if (value.Presets.ContainsKey("Imported VAT")) throw new InvalidOperationException("Rename or remove the existing Imported VAT preset before importing again.");
-            if (value.Presets.Count >= 32) throw new InvalidOperationException("Hex preset limit reached.");
+            if (value.Presets.Count >= HexPresetJson.MaximumPresets) throw new InvalidOperationException("Hex preset limit reached.");
             foreach (KeyValuePair<string, object?> pair in values)
                 if (Plugin.Settings?.ValidPreference(pair.Key, pair.Value) != true) throw new FormatException("Invalid imported preset preference.");
             value.Presets.Add("Imported VAT", values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal));
@@ -178,7 +178,7 @@ namespace ZalraRia.Hex.Runtime.Native
             {
                 // Replacing an existing name is allowed at the 32-preset limit. Only a new name is
                 // refused.
-                if (Plugin.Settings == null || (!proposed.Presets.ContainsKey(name) && proposed.Presets.Count >= 32)) return HexText.Text("preset_limit");
+                if (Plugin.Settings == null || (!proposed.Presets.ContainsKey(name) && proposed.Presets.Count >= HexPresetJson.MaximumPresets)) return HexText.Text("preset_limit");
                 proposed.Presets[name] = Plugin.Settings.Snapshot(); proposed.Selected = name;
             }
             else

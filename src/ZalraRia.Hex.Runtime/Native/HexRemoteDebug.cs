@@ -80,10 +80,10 @@ namespace ZalraRia.Hex.Runtime.Native
       action == HexOwnerAction.Kill ? "cyribex.hex.debug_kill" :
       "cyribex.hex.debug_tame";
 
-    private static string Code(HexOwnerAction action, string kind) =>
+    private static string Code(HexOwnerAction action, string suffix) =>
       (action == HexOwnerAction.Drops ? "Drops" :
       action == HexOwnerAction.Kill ? "Kill" :
-      "Tame") + kind;
+      "Tame") + suffix;
 
     internal static void Initialize(ProductRegistration registration, ManualLogSource logger)
     {
@@ -177,7 +177,7 @@ namespace ZalraRia.Hex.Runtime.Native
       Vector2s zone = ZoneSystem.GetZone(center);
       // One ring more than the radius needs covers a center that sits near a zone edge. For
       // example, a radius of 100 gives 3 rings, a 7 × 7 block of zones.
-      int rings = Mathf.CeilToInt(radius / 64f) + 1;
+      int rings = Mathf.CeilToInt(radius / ZoneSystem.c_ZoneSize) + 1;
       HashSet<ZoneSystem.SectorIndex> distant = new();
       for (int x = zone.x - rings; x <= zone.x + rings; x++)
         for (int y = zone.y - rings; y <= zone.y + rings; y++)
@@ -221,7 +221,7 @@ namespace ZalraRia.Hex.Runtime.Native
     /// </summary>
     private static OperationExecution<HexKillReply> StopEvent(AuthorityContext context, bool confirmed)
     {
-      if (!confirmed || !Current(context, out Actor actor, out ZNetPeer peer))
+      if (!confirmed || !Current(context, out _, out _))
         return OperationExecution<HexKillReply>.Rejected("EventDenied");
       RandEventSystem events = RandEventSystem.instance;
       if (events == null) return OperationExecution<HexKillReply>.Rejected("EventUnavailable");
@@ -258,7 +258,7 @@ namespace ZalraRia.Hex.Runtime.Native
         return OperationExecution<HexKillReply>.Rejected(Code(action, "Busy"));
       HexOwnerPlan plan;
       try { plan = HexOwnerPlanner.Plan(Scan(action, actor.Position, request.Radius),
-        512, 64); }
+        HexKillData.MaxTargets, HexOwnerData.MaxBatch); }
       catch { return OperationExecution<HexKillReply>.Rejected(Code(action, "Unavailable")); }
       if (plan.OverLimit) return OperationExecution<HexKillReply>.Rejected(Code(action, "Limit"));
       // Targets no client owns are not sent anywhere. They are left unchanged.
@@ -388,18 +388,18 @@ namespace ZalraRia.Hex.Runtime.Native
           ZDOMan.instance != null && ZNetScene.instance != null))
         return OperationExecution<HexOwnerReply>.Rejected("OwnerUnavailable");
       context.MarkDecisionMade();
-      int drops = 0;
+      int applied = 0;
       try
       {
         foreach (HexTargetId id in command.Targets)
-          if (ApplyOne(command, new ZDOID(id.User, id.Id))) drops++;
+          if (ApplyOne(command, new ZDOID(id.User, id.Id))) applied++;
       }
       catch
       {
         log?.LogWarning("Hex owner-side " + command.Action + " stopped part way; native state preserved and no retry will run.");
         return OperationExecution<HexOwnerReply>.RecoveryRequired();
       }
-      return OperationExecution<HexOwnerReply>.Success(new HexOwnerReply(drops, command.Targets.Count - drops));
+      return OperationExecution<HexOwnerReply>.Success(new HexOwnerReply(applied, command.Targets.Count - applied));
     }
 
     private static bool InRange(HexOwnerCommand command, Vector3 position) =>
@@ -559,8 +559,8 @@ namespace ZalraRia.Hex.Runtime.Native
     {
       // The field is cleared before cancelling, so nothing here can see a source that has been
       // disposed.
-      CancellationTokenSource token = cancel; cancel = null;
-      try { token?.Cancel(); } catch { } finally { token?.Dispose(); }
+      CancellationTokenSource source = cancel; cancel = null;
+      try { source?.Cancel(); } catch { } finally { source?.Dispose(); }
       // Reading the exception of a faulted request keeps it from surfacing later as unobserved.
       if (pending != null)
         pending.ContinueWith(task => { _ = task.Exception; }, CancellationToken.None,

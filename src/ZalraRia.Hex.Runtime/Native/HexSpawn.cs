@@ -14,10 +14,10 @@ internal static class HexSpawn {
     internal static bool Allowed => Plugin.Ready && Plugin.Active && Plugin.Settings?.Enabled.Value == true &&
                                     Plugin.Settings.Spawning.Value && HexMovement.Owned(Player.m_localPlayer) &&
                                     HexGrantHint.SpawnAllowed();
-    private static global::System.Threading.Tasks.Task<OperationResult<HexSpawnReply>> pending;
+    private static Task<OperationResult<HexSpawnReply>> pending;
     private static CancellationTokenSource cancel;
     private static HexSpawnRequest request;
-    private static global::Player actor;
+    private static Player actor;
     private static ZNet net;
     private static long generation = -1, profile;
     private static HexSpawnReply delivery;
@@ -35,7 +35,7 @@ internal static class HexSpawn {
             return HexText.Text("spawn_unsupported");
         // Amounts above the threshold need the command repeated with "confirm".
         if (!confirmed && value.Amount > Plugin.Settings.ConfirmSpawnAbove.Value) return HexText.Format("spawn_confirm", value.Amount);
-        ZalraRia.Cyribex.Crucible.MischiefDecision mischief = CyribexMischief.Decide("com.cyribex.hex",
+        MischiefDecision mischief = CyribexMischief.Decide("com.cyribex.hex",
             MischiefCategory.Item);
         if (!mischief.Allowed || !CyribexMischief.TryUse("com.cyribex.hex", "Spawn.Create",
                 MischiefCategory.Item, HexText.Text("label_spawning"))) return HexText.Text("spawn_denied");
@@ -63,12 +63,12 @@ internal static class HexSpawn {
             return HexText.Text("spawn_help");
         bool item = args[1].Equals("item", StringComparison.OrdinalIgnoreCase);
         bool creature = args[1].Equals("creature", StringComparison.OrdinalIgnoreCase);
-        string flight = args[5].ToLowerInvariant();
+        string mode = args[5].ToLowerInvariant();
         // Items take inventory or drop, and creatures take tame or wild.
-        if (!item && !creature || item && flight != "inventory" && flight != "drop" ||
-            creature && flight != "tame" && flight != "wild") return HexText.Text("spawn_help");
+        if (!item && !creature || item && mode != "inventory" && mode != "drop" ||
+            creature && mode != "tame" && mode != "wild") return HexText.Text("spawn_help");
         return Request(new HexSpawnRequest(item ? HexSpawnKind.Item : HexSpawnKind.Creature, args[2], amount, level,
-            flight == "tame", flight == "inventory"), args.Length == 7);
+            mode == "tame", mode == "inventory"), args.Length == 7);
     }
 
     /// <summary>
@@ -112,16 +112,16 @@ internal static class HexSpawn {
         List<ItemDrop> drops = ItemDrop.s_instances;
         // Each tick examines at most 64 drops and picks up at most 4. scan persists, so the search
         // resumes where it stopped.
-        int visited = Math.Min(64, drops.Count);
-        for (int work = 0, examined = 0; examined < visited && work < 4 && drops.Count > 0; examined++) {
+        int limit = Math.Min(64, drops.Count);
+        for (int pickups = 0, examined = 0; examined < limit && pickups < 4 && drops.Count > 0; examined++) {
             // Wraps around because the list can shrink between ticks.
             if (scan >= drops.Count) scan = 0;
             ItemDrop drop = drops[scan++];
             ZDOID id = ZDOID.None;
             try {
-                ZNetView before = drop != null ? drop.m_nview : null;
-                if (before == null || !before.IsValid()) continue;
-                ZDO zdo = before.GetZDO();
+                ZNetView view = drop != null ? drop.m_nview : null;
+                if (view == null || !view.IsValid()) continue;
+                ZDO zdo = view.GetZDO();
                 id = zdo.m_uid;
                 // Only drops stamped with this receipt and this profile are collected.
                 if (attempted.Contains(id) || zdo.GetString("miteRen.Hex.SpawnReceipt", "") != delivery.Receipt ||
@@ -131,7 +131,7 @@ internal static class HexSpawn {
                 if (count < 1 || count > delivery.Created) { attempted.Add(id); continue; }
                 // Ownership is requested and the drop retried on a later tick. It is not marked
                 // attempted.
-                if (!before.IsOwner()) { drop.RequestOwn(); continue; }
+                if (!view.IsOwner()) { drop.RequestOwn(); continue; }
                 // Refreshes item data from the ZDO before the stack comparison.
                 drop.Load();
                 if (drop.m_itemData.m_stack != count) { attempted.Add(id); continue; }
@@ -139,14 +139,14 @@ internal static class HexSpawn {
                 // The session is checked again right before touching the inventory.
                 if (!Current) { Notice(HexText.Format("spawn_canceled", delivery.Created, picked)); Reset(); return; }
                 attempted.Add(id);
-                work++;
+                pickups++;
                 // A full pickup counts the whole stack. Otherwise the count is how much the stack
                 // shrank, so 10 with 4 left counts 6.
                 int added = actor.Pickup(drop.gameObject, false, true) ? count :
                     drop != null ? Math.Max(0, count - drop.m_itemData.m_stack) : 0;
                 // Clamped so picked never exceeds Created.
                 picked = Math.Min(delivery.Created, picked + Math.Min(count, added));
-                if (drop != null && before != null && before.IsValid() && before.IsOwner()) drop.Save();
+                if (drop != null && view != null && view.IsValid() && view.IsOwner()) drop.Save();
             } catch { if (id != ZDOID.None) attempted.Add(id); }
         }
         // Ends when everything is picked up or the window expires.

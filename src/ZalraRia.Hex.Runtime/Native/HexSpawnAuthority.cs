@@ -80,8 +80,8 @@ namespace ZalraRia.Hex.Runtime.Native
 			var peer = net.GetPeers().FirstOrDefault(p => p != null && p.IsReady() && p.m_uid == uid && p.m_rpc != null && p.m_rpc.IsConnected());
 			if (peer == null || ZNetScene.instance == null) return false;
 			var host = peer.m_socket?.GetHostName() ?? "";
-			var network = CyribexMischief.DecideForPeer(peer.m_rpc, MischiefCategory.Item);
-			if (!HexToolAccess.Allows(host.Length > 0 && net.IsAdmin(host), AdminPermissionLink.Has(host, "spawn"), network.Allowed, network.Reason == ConfigBlockReason.NotHost, false)) return false;
+			var mischief = CyribexMischief.DecideForPeer(peer.m_rpc, MischiefCategory.Item);
+			if (!HexToolAccess.Allows(host.Length > 0 && net.IsAdmin(host), AdminPermissionLink.Has(host, "spawn"), mischief.Allowed, mischief.Reason == ConfigBlockReason.NotHost, false)) return false;
 			/* Keep the stable network identity; display names are not authority. */
 			auditActor = peer.m_socket?.GetHostName() ?? "";
 			var zdo = ZDOMan.instance?.GetZDO(peer.m_characterID);
@@ -101,8 +101,8 @@ namespace ZalraRia.Hex.Runtime.Native
 		}
 		private static OperationExecution<HexSpawnReply> Start(AuthorityContext context, HexSpawnRequest request)
 		{
-			Actor actor; string actorName;
-			if (!HexSpawnData.Valid(request) || !Current(context, null, out actor, out actorName)) return Refuse(context, request, "SpawnDenied");
+			Actor actor; string auditActor;
+			if (!HexSpawnData.Valid(request) || !Current(context, null, out actor, out auditActor)) return Refuse(context, request, "SpawnDenied");
 			var entry = HexSpawnCatalog.Resolve(request);
 			// A zero profile id is refused because later polls compare against it.
 			if (entry == null || !HexSpawnData.Supported(request, entry.MaxQuality, entry.Tameable) || actor.Profile == 0L)
@@ -114,7 +114,7 @@ namespace ZalraRia.Hex.Runtime.Native
 			// At most 4 unfinished spawns run at once, and only one per ActorId.
 			if (works.Count >= 256 || works.Values.Count(w => !w.Complete) >= 4 ||
 				works.Values.Any(w => !w.Complete && w.Context.ActorId == context.ActorId)) return Refuse(context, request, "SpawnBusy");
-			Work work = new Work { Context = context, Request = request, Entry = entry, Actor = actor, Net = ZNet.instance, Character = actor.Id, Profile = actor.Profile, AuditActor = actorName };
+			Work work = new Work { Context = context, Request = request, Entry = entry, Actor = actor, Net = ZNet.instance, Character = actor.Id, Profile = actor.Profile, AuditActor = auditActor };
 			works.Add(context.Identity, work);
 			// The decision is recorded before the first poll, so a restart resumes this
 			// reservation instead of asking again.
@@ -189,7 +189,7 @@ namespace ZalraRia.Hex.Runtime.Native
 						// The receipt, profile and stack written here let each spawned drop be
 						// matched back to this batch.
 						if (request.Inventory)
-						{ var identity = view.GetZDO(); identity.Set(ReceiptField, work.Receipt); identity.Set(ActorField, work.Profile); identity.Set(StackField, stack); }
+						{ var zdo = view.GetZDO(); zdo.Set(ReceiptField, work.Receipt); zdo.Set(ActorField, work.Profile); zdo.Set(StackField, stack); }
 						item.Save();
 						work.Created += stack;
 					}
