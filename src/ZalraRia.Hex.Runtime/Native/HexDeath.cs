@@ -13,7 +13,7 @@ using UnityEngine;
 internal static class HexDeath {
   private static List<StatusEffect>? savedEffects;
   private static long savedGeneration;
-  private static long savedPlayer;
+  private static long savedPlayerId;
   private static Player? deadPlayer;
   private static Action<StatusEffect, Character>? attach;
 
@@ -88,7 +88,7 @@ internal static class HexDeath {
         // The session generation, player id and dead Player object let Tick restore only in the
         // same session, to the same id, once respawn has produced a different Player.
         savedGeneration = Cyribex.Crucible.Plugin.Session.Generation;
-        savedPlayer = player.GetPlayerID();
+        savedPlayerId = player.GetPlayerID();
         deadPlayer = player;
         savedEffects = copies;
       } catch (Exception) {
@@ -104,7 +104,7 @@ internal static class HexDeath {
   internal static void Reset() {
     savedEffects = null;
     deadPlayer = null;
-    savedPlayer = savedGeneration = 0;
+    savedPlayerId = savedGeneration = 0;
   }
 
   /// <summary>
@@ -131,7 +131,7 @@ internal static class HexDeath {
     if (actor == null || actor == deadPlayer || !HexMovement.Owned(actor)) {
       return;
     }
-    if (actor.GetPlayerID() != savedPlayer) {
+    if (actor.GetPlayerID() != savedPlayerId) {
       Reset();
       return;
     }
@@ -207,10 +207,10 @@ internal static class HexDeath {
 
       var original = instructions.ToList();
       foreach (var target in replacements.Keys) {
-        var count = original.Where(code => code.Calls(target)).ToList();
+        var matches = original.Where(code => code.Calls(target)).ToList();
         // Every target must occur exactly once and carry no exception-block markers; otherwise the
         // whole rewrite is refused rather than applied in part.
-        if (count.Count != 1 || count[0].blocks.Count > 0) {
+        if (matches.Count != 1 || matches[0].blocks.Count > 0) {
           throw new InvalidOperationException("Hex death protection refused: native death call changed: " + target.Name);
         }
       }

@@ -83,7 +83,7 @@ internal static class HexSkills {
     internal static string Set(string identity, float level) {
         // NaN passes both range comparisons, so it is rejected explicitly. The allowed range is 0
         // to 100 inclusive.
-        if (float.IsNaN(level) || float.IsInfinity(level) || level < 0f || level > 100f)
+        if (float.IsNaN(level) || float.IsInfinity(level) || level < 0f || level > SkillMath.MaxLevel)
             return HexText.Text("skills_level_invalid");
         if (!Catalog(out IReadOnlyList<Row> rows, out string message)) return message;
         // Matches by identity, enum name or numeric id. An ambiguous or absent match is reported

@@ -67,7 +67,7 @@ namespace ZalraRia.Hex.Runtime.Native
 				// "Unclassified" covers creatures with no spawner or with an empty biome mask.
 				var biome = biomes.TryGetValue(prefab.name, out var found) && found != 0 ? found.ToString() : "Unclassified";
 				var tame = prefab.GetComponent<Tameable>() != null && prefab.GetComponent<MonsterAI>() != null;
-				rows.Add(new Entry(HexSpawnKind.Creature, prefab, HexSpawnData.DisplayName(Local(character.m_name), prefab.name), biome, null, 100, tame));
+				rows.Add(new Entry(HexSpawnKind.Creature, prefab, HexSpawnData.DisplayName(Local(character.m_name), prefab.name), biome, null, HexSpawnData.MaxCreatureLevel, tame));
 			}
 			return rows.OrderBy(row => row.Name, StringComparer.CurrentCulture).ThenBy(row => row.Identity, StringComparer.Ordinal).ToArray();
 		}
