@@ -36,11 +36,11 @@ public static class HostWorld
         WorldGenerator.Initialize(ZNet.World);
 
         var game = new GameObject("_GameMain");
-        var words = game.AddComponent<Localization>();
+        var localization = game.AddComponent<Localization>();
         foreach (var (key, word) in new[] { ("item_wood", "Wood"), ("item_stone", "Stone"), ("item_swordbronze", "Bronze sword"),
                      ("enemy_boar", "Boar"), ("enemy_greydwarf", "Greydwarf"), ("enemy_neck", "Neck"), ("enemy_eikthyr", "Eikthyr"),
                      ("enemy_gdking", "The Elder") })
-            words.AddWord(key, word);
+            localization.AddWord(key, word);
         game.AddComponent<Game>().m_playerProfile.m_playerName = PlayerName;
         game.AddComponent<ZNet>();
         game.AddComponent<ZDOMan>();

@@ -20,7 +20,7 @@ public class CheatTests : HostTest
         foreach (var (key, value) in settings) Plugin.Settings.PreferenceEntries()[key].BoxedValue = value;
     }
 
-    static T Near<T>(string name) where T : Component =>
+    static T Named<T>(string name) where T : Component =>
         Object.FindObjectsOfType<T>().First(part => part.name.StartsWith(name, StringComparison.Ordinal));
 
     // A player as the game spawns one (the same character when local, as after a respawn).
@@ -44,7 +44,7 @@ public class CheatTests : HostTest
     {
         var player = Local;
         var camera = GameCamera.instance;
-        var greydwarf = Near<MonsterAI>("Greydwarf");
+        var greydwarf = Named<MonsterAI>("Greydwarf");
         Run("frames 1");
         Assert.Same(player, greydwarf.GetTargetCreature());
 
@@ -194,7 +194,7 @@ public class CheatTests : HostTest
         Assert.Equal(30f, Speed(player), 3);
         Set(("fly", false));
 
-        var boar = Near<Character>("Boar");
+        var boar = Named<Character>("Boar");
         var saddle = new GameObject("Saddle");
         saddle.transform.SetParent(boar.transform, false);
         saddle.AddComponent<Sadle>().Interact(player, false, false);
@@ -215,7 +215,7 @@ public class CheatTests : HostTest
     [Fact]
     public void HitsOnCreaturesPushHarderAndBurst()
     {
-        var boar = Near<Character>("Boar");
+        var boar = Named<Character>("Boar");
         boar.m_body = boar.gameObject.AddComponent<Rigidbody>();
         Set(("super_knockback", true), ("party_hits", true));
         Run("frames 1");
@@ -308,7 +308,7 @@ public class CheatTests : HostTest
         var player = Local;
         var profile = Game.instance.GetPlayerProfile();
         var wood = player.GetInventory().GetAllItems()[0];
-        var drop = Near<ItemDrop>("Stone");
+        var drop = Named<ItemDrop>("Stone");
         var chest = new GameObject("Chest");
         chest.transform.position = player.transform.position + Vector3.forward * 5f;
         chest.AddComponent<ZNetView>();
