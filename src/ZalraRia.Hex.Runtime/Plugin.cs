@@ -248,8 +248,7 @@ namespace ZalraRia.Hex.Runtime.Native
                 return HexText.Text("actions_help");
             if (args[0].Equals("debug", StringComparison.OrdinalIgnoreCase))
             {
-                // Any two-argument "debug <mode>" runs without confirmation and with zero
-                // radius.
+                // Any two-argument "debug <mode>" runs without confirmation and with zero radius.
                 if (args.Length == 2) return HexDebug.Execute(args[1].ToLowerInvariant(), false, 0f);
                 var mode = args.Length >= 2 ? args[1].ToLowerInvariant() : "";
                 if (args.Length == 3 && mode == "event" &&
